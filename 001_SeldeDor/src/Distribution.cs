@@ -1,0 +1,116 @@
+using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using SeldeDor.Properties;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace SeldeDor
+{
+    public static class Distribution
+    {
+        /// <summary>
+        /// Offers to make the mats equal length only when CanEven allows it; any answer but YES or
+        /// Y leaves them untouched.
+        /// </summary>
+        public static void AskEven(List<Polyline> matPolylines, Plane plane)
+        {
+            if (!CanEven(matPolylines, plane)) return;
+
+            var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+            var optsFirst = new PromptStringOptions(Resources.Str_CommandPrompt_AskEven)
+            { DefaultValue = "No", AllowSpaces = false, UseDefaultValue = true };
+            var resFirst = ed.GetString(optsFirst);
+
+            if (resFirst.Status == PromptStatus.OK && (resFirst.StringResult.ToUpper().Equals("YES") || resFirst.StringResult.ToUpper().Equals("Y")))
+                Even(matPolylines, plane);
+        }
+
+        /// <summary>
+        /// Sets every closed four-vertex mat to the average length of its first edge and chains the
+        /// items end to end along the list order. Two-vertex polylines are moved to start where the
+        /// previous mat's end was placed.
+        /// </summary>
+        private static void Even(List<Polyline> matPolylines, Plane plane)
+        {
+            double totalLength = 0;
+            var closedMats = matPolylines.Where(p => p.NumberOfVertices == 4 && p.Closed).ToList();
+            closedMats.ForEach(m => totalLength += m.StartPoint.DistanceTo(m.GetPoint3dAt(1)));
+            // For example mats of 4 m, 5 m and 6 m all become 5 m.
+            var newLength = totalLength / closedMats.Count;
+
+            // Mats are moved so each starts at the running base point; the first mat stays where
+            // it is.
+            var basePoint = closedMats.FirstOrDefault().StartPoint;
+            // Throws when no two-vertex polyline is present, even if the list holds only mats.
+            var endPoint = matPolylines.FirstOrDefault(c => c.NumberOfVertices == 2).StartPoint;
+
+            foreach (var closedMat in matPolylines)
+            {
+                if (closedMat.NumberOfVertices == 4 && closedMat.Closed)
+                {
+                    var startPoint = closedMat.GetPoint3dAt(0);
+                    var secondPoint = closedMat.GetPoint3dAt(1);
+                    var lastPoint = closedMat.GetPoint3dAt(3);
+                    var angleBase = startPoint.GetVectorTo(secondPoint).AngleOnPlane(plane);
+
+                    // Only the start side (vertices 0 and 3) is moved; vertices 1 and 2 are then
+                    // rebuilt at the new length along the original direction.
+                    var moveVec = closedMat.StartPoint.GetVectorTo(basePoint);
+                    closedMat.SetPointAt(0, (startPoint + moveVec).Convert2d(plane));
+                    closedMat.SetPointAt(3, (lastPoint + moveVec).Convert2d(plane));
+
+                    startPoint = closedMat.GetPoint3dAt(0);
+                    lastPoint = closedMat.GetPoint3dAt(3);
+
+                    closedMat.SetPointAt(1, GeometryUtils.GetPolarPoint(startPoint, angleBase, newLength).Convert2d(plane));
+                    endPoint = GeometryUtils.GetPolarPoint(lastPoint, angleBase, newLength);
+                    closedMat.SetPointAt(2, endPoint.Convert2d(plane));
+                }
+                else
+                {
+                    var moveVec = closedMat.StartPoint.GetVectorTo(endPoint);
+                    for (var i = 0; i < closedMat.NumberOfVertices; i++)
+                    {
+                        closedMat.SetPointAt(i, (closedMat.GetPoint3dAt(i) + moveVec).Convert2d(plane));
+                    }
+                    // The next mat starts at the end of this connecting line.
+                    basePoint = closedMat.GetPoint3dAt(closedMat.NumberOfVertices - 1);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Even layout needs at least two closed four-vertex mats, all with a straight first edge,
+        /// pointing the same or the opposite way within 0.005 rad.
+        /// </summary>
+        private static bool CanEven(List<Polyline> matPolylines, Plane plane)
+        {
+            if (matPolylines == null)
+                return false;
+            var closedMats = matPolylines.Where(p => p.NumberOfVertices == 4 && p.Closed).ToList();
+            if (closedMats.Count < 2)
+                return false;
+            double angleActual = -1;
+            foreach (var closedMat in closedMats)
+            {
+                if (Math.Abs(closedMat.GetBulgeAt(0)) > 0.001)
+                    return false;
+                if (angleActual < 0)
+                {
+                    angleActual = closedMat.StartPoint.GetVectorTo(closedMat.GetPoint3dAt(1)).AngleOnPlane(plane);
+                    continue;
+                }
+                var angleToCompare = closedMat.StartPoint.GetVectorTo(closedMat.GetPoint3dAt(1)).AngleOnPlane(plane);
+                if (Math.Abs(angleActual - angleToCompare) < 0.005 || Math.Abs(angleActual - angleToCompare + Math.PI) < 0.005 || Math.Abs(angleActual - angleToCompare - Math.PI) < 0.005)
+                    continue;
+                return false;
+            }
+
+            return true;
+        }
+    }
+}
