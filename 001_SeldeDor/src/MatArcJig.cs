@@ -7,7 +7,7 @@ using SeldeDor.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SeldeDor.ConstsAndEnums;
+using ConstsAndEnums;
 
 namespace SeldeDor
 {

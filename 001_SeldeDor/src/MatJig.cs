@@ -334,7 +334,7 @@ namespace SeldeDor
                                             Vector3d v = points[0].GetVectorTo(points[1]);
                                             // The cable starts at 45 degrees to the last strip.
                                             // The sign follows the current turning side.
-                                            double angleHandednessMultiplier = GeometryUtils.Handedness == Handedness.Left ? -Math.PI / 4 : Math.PI / 4;
+                                            double angleHandednessMultiplier = GeometryUtils.Handedness == GeometryUtils.EHandedness.Left ? -Math.PI / 4 : Math.PI / 4;
                                             angleRad = v.AngleOnPlane(jig.plane) + angleHandednessMultiplier;
                                         }
                                     }
@@ -379,7 +379,7 @@ namespace SeldeDor
                                     // If the cable jig ends with the user choosing Arc, control
                                     // passes straight into the Arc case. The Arc case likewise
                                     // jumps back to Single.
-                                    if (productShape != ProductShape.Arc) { break; }
+                                    if (productShape != ProductShape.MatArc) { break; }
                                     goto case "ARC";
                                 }
                             case "ARC":
@@ -416,7 +416,7 @@ namespace SeldeDor
                                         jig.Vertex0 = lastArc.EndPoint;
                                     }
 
-                                    if (productShape == ProductShape.Cable) { goto case "SINGLE"; }
+                                    if (productShape == ProductShape.Loop) { goto case "SINGLE"; }
                                     break;
                                 }
                             case "UNDO":

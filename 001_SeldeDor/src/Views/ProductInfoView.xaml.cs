@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.Windows;
+using SeldeDor.Models;
+using SeldeDor.Properties;
 
 namespace SeldeDor.Views;
 
@@ -9,7 +12,16 @@ public partial class ProductInfoView : Window
 {
     public ProductInfoView()
     {
-        // Builds the window from its XAML, whose content is only an empty Grid.
+        // Builds the window from its XAML, which lists the title and value pairs of each product
+        // in its DataContext.
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// Shows the data of the selected products, one block of title and value pairs each.
+    /// </summary>
+    public static void ShowProducts(List<List<ProductDataItem>> products)
+    {
+        new ProductInfoView { Title = Resources.Str_ProductInformationDialog_Title, DataContext = products }.ShowDialog();
     }
 }

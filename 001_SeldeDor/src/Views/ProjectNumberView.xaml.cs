@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using SeldeDor.Properties;
 
 namespace SeldeDor.Views
 {
@@ -11,6 +12,16 @@ namespace SeldeDor.Views
         public ProjectNumberView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Asks for the project number; null when the dialog is closed without OK.
+        /// </summary>
+        public static string AskProjectNumber()
+        {
+            var view = new ProjectNumberView { Title = Resources.Str_ProjectNumberDialog_Title };
+            view.label.Content = Resources.Str_BOM_External_PromptForProjectNumber;
+            return view.ShowDialog() == true ? view.textBox.Text : null;
         }
         private void ButtonClick(object sender, RoutedEventArgs e)
         

@@ -1,0 +1,30 @@
+using SeldeDor.Properties;
+using System.Windows;
+
+namespace SeldeDor
+{
+    /// <summary>
+    /// The plug-in's message boxes. Show(string) and ShowError(string) name no WPF type in their
+    /// signatures, so their many callers need WPF only when a message is really shown.
+    /// </summary>
+    public static class ObneraMessage
+    {
+        /// <summary>
+        /// Shows an information message; true when it was closed with OK.
+        /// </summary>
+        public static bool Show(string message)
+        {
+            return MessageBox.Show(message, Resources.Str_InsertDialog_Title, MessageBoxButton.OK, MessageBoxImage.Information) == MessageBoxResult.OK;
+        }
+
+        public static MessageBoxResult Show(string message, MessageBoxImage image)
+        {
+            return MessageBox.Show(message, Resources.Str_InsertDialog_Title, MessageBoxButton.OK, image);
+        }
+
+        public static void ShowError(string message)
+        {
+            MessageBox.Show(message, Resources.Str_InsertDialog_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+}
