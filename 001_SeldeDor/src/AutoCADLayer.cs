@@ -11,7 +11,7 @@ namespace SeldeDor
         /// Puts the entity on the named layer, adding the layer to the drawing when it lacks it.
         /// Returns the layer's id.
         /// </summary>
-        public static ObjectId SetLayer(Entity entity, Transaction transaction, Database database, string layerName)
+        public static ObjectId SetLayer(Entity entity, Transaction transaction, Autodesk.AutoCAD.DatabaseServices.Database database, string layerName)
         {
             LayerTable layerTable = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead);
             if (!layerTable.Has(layerName))

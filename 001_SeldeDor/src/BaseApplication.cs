@@ -2,7 +2,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.Windows;
 using SeldeDor.BillOfMaterials;
-using SeldeDor.Database;
+using SeldeDor.Db;
 using SeldeDor.Models;
 using SeldeDor.Properties;
 using SeldeDor.Ribbon;

@@ -22,7 +22,7 @@ namespace SeldeDor
         {
             productIndex = 0;
             List<Entity> symbol = [];
-            Database database = HostApplicationServices.WorkingDatabase;
+            Autodesk.AutoCAD.DatabaseServices.Database database = HostApplicationServices.WorkingDatabase;
             BlockTable blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
             BlockTableRecord modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
             foreach (ObjectId id in modelSpace)

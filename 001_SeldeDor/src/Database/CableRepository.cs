@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using SeldeDor.Models;
 
-namespace SeldeDor.Database
+namespace SeldeDor.Db
 {
     // indexed from 0
     public enum CableFamilyColumn

@@ -7,7 +7,7 @@ using System.Windows;
 using SeldeDor.Models;
 using SeldeDor.Properties;
 
-namespace SeldeDor.Database
+namespace SeldeDor.Db
 {
     public class SqliteController
     {

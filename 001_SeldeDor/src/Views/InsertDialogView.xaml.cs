@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using SeldeDor.Models;
-using SeldeDor.Properties;
 
 namespace SeldeDor.Views
 {
@@ -18,17 +17,17 @@ namespace SeldeDor.Views
         {
             InitializeComponent();
             this.families = families;
-            Title = Resources.Str_InsertDialog_Title;
-            label.Content = Resources.Str_InsertDialog_TextLabel;
-            notFoundText.Text = Resources.Str_InsertDialog_ProductsNotFound;
-            insertButton.Content = Resources.Str_InsertDialog_InserButtonText;
-            cancelButton.Content = Resources.Str_InsertDialog_CancelButtonText;
+            Title = Properties.Resources.Str_InsertDialog_Title;
+            label.Content = Properties.Resources.Str_InsertDialog_TextLabel;
+            notFoundText.Text = Properties.Resources.Str_InsertDialog_ProductsNotFound;
+            insertButton.Content = Properties.Resources.Str_InsertDialog_InserButtonText;
+            cancelButton.Content = Properties.Resources.Str_InsertDialog_CancelButtonText;
             productTypeComboBox.ItemsSource = new[]
             {
-                Resources.Str_InsertDialog_ProductTypeAccessories,
-                Resources.Str_InsertDialog_ProductTypeHeatingCables,
-                Resources.Str_InsertDialog_ProductTypeHeatingMatsIndoor,
-                Resources.Str_InsertDialog_ProductTypeHeatingMatsOutdoor
+                Properties.Resources.Str_InsertDialog_ProductTypeAccessories,
+                Properties.Resources.Str_InsertDialog_ProductTypeHeatingCables,
+                Properties.Resources.Str_InsertDialog_ProductTypeHeatingMatsIndoor,
+                Properties.Resources.Str_InsertDialog_ProductTypeHeatingMatsOutdoor
             };
             productTypeComboBox.SelectedIndex = 0;
         }

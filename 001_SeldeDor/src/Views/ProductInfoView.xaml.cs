@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using SeldeDor.Models;
-using SeldeDor.Properties;
 
 namespace SeldeDor.Views;
 
@@ -22,6 +21,6 @@ public partial class ProductInfoView : Window
     /// </summary>
     public static void ShowProducts(List<List<ProductDataItem>> products)
     {
-        new ProductInfoView { Title = Resources.Str_ProductInformationDialog_Title, DataContext = products }.ShowDialog();
+        new ProductInfoView { Title = Properties.Resources.Str_ProductInformationDialog_Title, DataContext = products }.ShowDialog();
     }
 }

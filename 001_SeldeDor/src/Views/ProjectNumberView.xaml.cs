@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using SeldeDor.Properties;
 
 namespace SeldeDor.Views
 {
@@ -19,8 +18,8 @@ namespace SeldeDor.Views
         /// </summary>
         public static string AskProjectNumber()
         {
-            var view = new ProjectNumberView { Title = Resources.Str_ProjectNumberDialog_Title };
-            view.label.Content = Resources.Str_BOM_External_PromptForProjectNumber;
+            var view = new ProjectNumberView { Title = Properties.Resources.Str_ProjectNumberDialog_Title };
+            view.label.Content = Properties.Resources.Str_BOM_External_PromptForProjectNumber;
             return view.ShowDialog() == true ? view.textBox.Text : null;
         }
         private void ButtonClick(object sender, RoutedEventArgs e)

@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     0, 0, ScaleFactors.Z, 0,
                     0, 0, 0, 1,
                 });
-                return Matrix3d.Displacement(Position.GetAsVector())
+                return Matrix3d.Displacement(Position - Point3d.Origin)
                     * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin)
                     * scale
                     * Matrix3d.Displacement(Point3d.Origin - origin);

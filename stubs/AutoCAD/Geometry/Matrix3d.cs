@@ -119,7 +119,7 @@ public partial struct Matrix3d : IEquatable<Matrix3d>
     }
 
     /// <summary>Determinant of the 3x3 linear part; negative for a mirroring transform.</summary>
-    public double Determinant3x3() =>
+    internal double Determinant3x3() =>
         (this[0, 0] * ((this[1, 1] * this[2, 2]) - (this[1, 2] * this[2, 1])))
         - (this[0, 1] * ((this[1, 0] * this[2, 2]) - (this[1, 2] * this[2, 0])))
         + (this[0, 2] * ((this[1, 0] * this[2, 1]) - (this[1, 1] * this[2, 0])));

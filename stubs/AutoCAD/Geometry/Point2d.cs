@@ -12,8 +12,6 @@ public partial struct Point2d : IEquatable<Point2d>
         Y = y;
     }
 
-    public static Point2d Origin => new(0, 0);
-
     public double X { get; }
 
     public double Y { get; }

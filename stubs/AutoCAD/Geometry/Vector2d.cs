@@ -14,8 +14,6 @@ public partial struct Vector2d : IEquatable<Vector2d>
 
     public static Vector2d XAxis => new(1, 0);
 
-    public static Vector2d YAxis => new(0, 1);
-
     public double X { get; }
 
     public double Y { get; }
