@@ -94,6 +94,7 @@ namespace SeldeDor
 
             totalMatLength = totalLength;
             cablePerMatMeter = family.CablePerMatMeterM;
+            cableThicknessM = family.CableThicknessM;
             markers = new List<Circle>();
             // create the plane
             plane = new Plane(Point3d.Origin, vectorZ);

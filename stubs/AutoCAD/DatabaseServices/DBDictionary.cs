@@ -141,14 +141,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>DXF group codes.</summary>
     public enum DxfCode
     {
-        Invalid = -9999,
-        Start = 0,
         Text = 1,
-        BlockName = 2,
-        LayerName = 8,
-        Real = 40,
-        Int16 = 70,
-        Int32 = 90,
-        ExtendedDataAsciiString = 1000,
     }
 }

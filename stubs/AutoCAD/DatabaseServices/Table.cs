@@ -7,15 +7,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum CellAlignment
     {
-        TopLeft = 1,
-        TopCenter = 2,
-        TopRight = 3,
-        MiddleLeft = 4,
-        MiddleCenter = 5,
-        MiddleRight = 6,
-        BottomLeft = 7,
-        BottomCenter = 8,
-        BottomRight = 9,
+        MiddleCenter,
     }
 
     /// <summary>A table: rows and columns of text cells, placed at its top left corner.</summary>

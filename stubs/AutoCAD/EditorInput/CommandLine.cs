@@ -37,20 +37,20 @@ namespace Autodesk.AutoCAD.EditorInput
                 return queued;
             }
 
-            return ReadTypedLine();
+            return ReadTypedLine("");
         }
 
         /// <summary>Writes the prompt and reads the answer (echoed); null at the end of input.</summary>
         public static string Ask(string message)
         {
             Console.Write(message);
-            return ReadTypedLine();
+            return ReadTypedLine("*Cancel*");
         }
 
-        private static string ReadTypedLine()
+        private static string ReadTypedLine(string endOfInputEcho)
         {
             string line = Console.In.ReadLine();
-            Console.WriteLine(line ?? "*Cancel*");
+            Console.WriteLine(line ?? endOfInputEcho);
             return line?.Trim();
         }
 

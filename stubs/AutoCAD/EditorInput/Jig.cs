@@ -8,47 +8,40 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum SamplerStatus
     {
-        OK = 0,
-        NoChange = 1,
-        Cancel = -1,
+        OK,
+        NoChange,
+        Cancel,
     }
 
     [Flags]
     public enum UserInputControls
     {
+
         GovernedByOrthoMode = 1,
+
         NullResponseAccepted = 2,
+
         DoNotEchoCancelForCtrlC = 4,
-        DoNotUpdateLastPoint = 8,
-        NoDwgLimitsChecking = 16,
-        NoZeroResponseAccepted = 32,
-        NoNegativeResponseAccepted = 64,
-        Accept3dCoordinates = 128,
-        AcceptMouseUpAsPoint = 256,
-        AnyBlankTerminatesInput = 512,
-        InitialBlankTerminatesInput = 1024,
-        AcceptOtherInputString = 2048,
-        GovernedByUCSDetect = 4096,
-        NoZDirectionOrtho = 8192,
-        UseBasePointElevation = 16384,
+
+        NoZeroResponseAccepted = 8,
+
+        NoNegativeResponseAccepted = 16,
+
+        Accept3dCoordinates = 32,
+
+        AcceptMouseUpAsPoint = 64,
+
+        GovernedByUCSDetect = 128,
+
+        NoZDirectionOrtho = 256,
+
+        UseBasePointElevation = 512,
     }
 
     public enum CursorType
     {
-        NoSpecialCursor = 0,
-        Crosshair = 1,
-        RectangularCursor = 2,
-        RubberBand = 3,
-        NotRotated = 4,
-        TargetBox = 5,
-        RotatedCrosshair = 6,
-        CrosshairNoRotate = 7,
-        Invisible = 8,
-        EntitySelect = 9,
-        Parallelogram = 10,
-        EntitySelectNoPersp = 11,
-        PickfirstOrGrips = 12,
-        CrosshairDashed = 13,
+
+        RubberBand,
     }
 
     /// <summary>A drag: the editor feeds typed input through Sampler.</summary>

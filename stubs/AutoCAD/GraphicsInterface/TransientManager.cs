@@ -7,12 +7,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 {
     public enum TransientDrawingMode
     {
-        DirectTopmost = 0,
-        DirectShortTerm = 1,
-        Highlight = 2,
-        Main = 3,
-        Sprite = 4,
-        Contrast = 5,
+        Contrast,
     }
 
     /// <summary>Temporary graphics; here a list of the entities shown.</summary>

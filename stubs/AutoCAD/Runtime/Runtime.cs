@@ -5,11 +5,9 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public enum ErrorStatus
     {
-        OK = 0,
-        NotImplementedYet,
+        OK,
         InvalidInput,
         KeyNotFound,
-        DuplicateKey,
         DuplicateRecordName,
         InvalidBlockName,
         BadDwgHeader,
@@ -21,9 +19,6 @@ namespace Autodesk.AutoCAD.Runtime
         InvalidObjectId,
         UnknownHandle,
         NoActiveTransactions,
-        NotOpenForWrite,
-        FileNotFound,
-        InvalidDxfCode,
     }
 
     /// <summary>An error reported by the host.</summary>

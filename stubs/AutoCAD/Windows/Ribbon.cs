@@ -59,8 +59,9 @@ namespace Autodesk.Windows
 
     public enum RibbonItemSize
     {
-        Standard = 0,
-        Large = 1,
+
+
+        Large,
     }
 
     public class RibbonItem
