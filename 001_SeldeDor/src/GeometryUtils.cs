@@ -9,7 +9,7 @@ namespace SeldeDor
     public static class GeometryUtils
     {
         /// <summary>
-        /// Side to which the next mat strip or arc piece turns.
+        /// Side of the drawing direction on which a mat piece's width lies.
         /// </summary>
         public enum EHandedness
         {
@@ -18,13 +18,13 @@ namespace SeldeDor
         }
 
         /// <summary>
-        /// The current turning side; Right after InitHandedness.
+        /// The current side; Left after InitHandedness, the side on which MatJig lays its strips.
         /// </summary>
         public static EHandedness Handedness { get; private set; }
 
         public static void InitHandedness()
         {
-            Handedness = EHandedness.Right;
+            Handedness = EHandedness.Left;
         }
 
         public static void ChangeHandedness()

@@ -18,15 +18,17 @@ namespace SeldeDor.Tests
         private const string ProductLayer = "Obnera plugin products";
 
         [Fact]
-        public void CableJigPlacesTheCableCutToTheLongestVariantWithItsData()
+        public void CableJigTurnsBackOneSpacingAwayAndPlacesTheCableCutToTheLongestVariant()
         {
-            TestDrawing.Start("0,0", "25,0");
+            TestDrawing.Start("0,0", "10,0", "0,0.1");
 
             CableJig.RunCableJig(TestDrawing.CableFamily());
 
             BlockReference cable = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
             Polyline drawn = Assert.IsType<Polyline>(Assert.Single(TestDrawing.BlockContents(cable)));
             Assert.Equal(20, drawn.Length, 6);
+            Assert.All(Enumerable.Range(0, drawn.NumberOfVertices), i => Assert.InRange(drawn.GetPoint3dAt(i).Y, -1e-9, 0.1 + 1e-9));
+            Assert.Equal(0.1, drawn.EndPoint.Y, 9);
             List<ProductDataItem> data = AutoCADXrecord.GetData(cable.ObjectId);
             Assert.Equal("OBC-20", TestDrawing.Value(data, "Product number"));
             Assert.Equal("1", TestDrawing.Value(data, "Product index"));
@@ -44,6 +46,41 @@ namespace SeldeDor.Tests
             Assert.Equal(new Point3d(4, 0, 0), strip.GetPoint3dAt(1));
             Assert.Equal(new Point3d(4, 0.5, 0), strip.GetPoint3dAt(2));
             Assert.Equal("OBM-4", TestDrawing.Value(AutoCADXrecord.GetData(mat.ObjectId), "Product number"));
+        }
+
+        [Fact]
+        public void MatArcJigLaysAnArcThroughThePickedPointsCutToTheLongestVariant()
+        {
+            TestDrawing.Start("10,10", "a", "12,11.6", "14,10", "");
+
+            MatJig.RunMatJig(TestDrawing.MatFamily());
+
+            BlockReference mat = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
+            Polyline arc = Assert.IsType<Polyline>(Assert.Single(TestDrawing.BlockContents(mat)));
+            Assert.True(arc.GetBulgeAt(0) < 0);
+            Assert.Equal(4, AutoCadCommon.GetPolylineLength(arc), 6);
+            Assert.Equal("OBM-4", TestDrawing.Value(AutoCADXrecord.GetData(mat.ObjectId), "Product number"));
+        }
+
+        [Fact]
+        public void MatJigHandsOverToTheCableJigAndTheCableJigsArcKeywordToTheArcJig()
+        {
+            TestDrawing.Start("0,0", "1,0", "s", "1,1.5", "a", "t", "");
+            System.IO.TextWriter console = Console.Out;
+            System.IO.StringWriter output = new System.IO.StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                MatJig.RunMatJig(TestDrawing.MatFamily());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains(Properties.Resources.Str_Message_MatDrawingArcNext, output.ToString());
+            BlockReference mat = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
+            Assert.Equal(new[] { 1.0, 1.0 }, TestDrawing.BlockContents(mat).Cast<Polyline>().Select(piece => Math.Round(AutoCadCommon.GetPolylineLength(piece), 6)));
         }
 
         [Fact]
