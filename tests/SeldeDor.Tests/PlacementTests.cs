@@ -35,6 +35,20 @@ namespace SeldeDor.Tests
         }
 
         [Fact]
+        public void CableJigsFreeModeBendsTowardsTheTypedPointAndEndsAtTheLongestVariant()
+        {
+            TestDrawing.Start("0,0", "5,0", "free", "5,20");
+
+            CableJig.RunCableJig(TestDrawing.CableFamily());
+
+            BlockReference cable = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
+            Polyline drawn = Assert.IsType<Polyline>(Assert.Single(TestDrawing.BlockContents(cable)));
+            Assert.Equal(Math.Tan(Math.PI / 8), drawn.GetBulgeAt(1), 2);
+            Assert.True(drawn.EndPoint.Y > 15);
+            Assert.Equal("OBC-20", TestDrawing.Value(AutoCADXrecord.GetData(cable.ObjectId), "Product number"));
+        }
+
+        [Fact]
         public void MatJigPlacesTheMatCutToTheLongestVariantWithItsData()
         {
             TestDrawing.Start("0,0", "5,0");
