@@ -14,7 +14,7 @@ namespace SeldeDor
         /// </summary>
         public static bool Show(string message)
         {
-            return MessageBox.Show(message, Resources.Str_InsertDialog_Title, MessageBoxButton.OK, MessageBoxImage.Information) == MessageBoxResult.OK;
+            return Show(message, MessageBoxImage.Information) == MessageBoxResult.OK;
         }
 
         public static MessageBoxResult Show(string message, MessageBoxImage image)
@@ -24,7 +24,7 @@ namespace SeldeDor
 
         public static void ShowError(string message)
         {
-            MessageBox.Show(message, Resources.Str_InsertDialog_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            Show(message, MessageBoxImage.Error);
         }
     }
 }
