@@ -18,7 +18,7 @@ namespace SeldeDor
         }
 
         /// <summary>
-        /// The current side; Left after InitHandedness, the side on which MatJig lays its strips.
+        /// The side on which the next mat piece's width lies; Left after InitHandedness.
         /// </summary>
         public static EHandedness Handedness { get; private set; }
 
@@ -32,9 +32,13 @@ namespace SeldeDor
             Handedness = Handedness == EHandedness.Right ? EHandedness.Left : EHandedness.Right;
         }
 
+        /// <summary>
+        /// The quarter turn from the drawing direction towards the current side: +90 degrees while
+        /// Handedness is Left, -90 degrees while it is Right.
+        /// </summary>
         public static double NinetyDegreesInRadians()
         {
-            return Math.PI / 2;
+            return Handedness == EHandedness.Left ? Math.PI / 2 : -Math.PI / 2;
         }
 
         /// <summary>

@@ -49,6 +49,19 @@ namespace SeldeDor.Tests
         }
 
         [Fact]
+        public void CableJigEndedWithEnterAfterACursorMoveIsCutBackToTheVariantBelow()
+        {
+            TestDrawing.Start("0,0", "~17,0", "");
+
+            CableJig.RunCableJig(TestDrawing.CableFamily());
+
+            BlockReference cable = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
+            Polyline drawn = Assert.IsType<Polyline>(Assert.Single(TestDrawing.BlockContents(cable)));
+            Assert.Equal(15, drawn.Length, 6);
+            Assert.Equal("OBC-15", TestDrawing.Value(AutoCADXrecord.GetData(cable.ObjectId), "Product number"));
+        }
+
+        [Fact]
         public void MatJigPlacesTheMatCutToTheLongestVariantWithItsData()
         {
             TestDrawing.Start("0,0", "5,0");
@@ -59,6 +72,32 @@ namespace SeldeDor.Tests
             Polyline strip = Assert.IsType<Polyline>(Assert.Single(TestDrawing.BlockContents(mat)));
             Assert.Equal(new Point3d(4, 0, 0), strip.GetPoint3dAt(1));
             Assert.Equal(new Point3d(4, 0.5, 0), strip.GetPoint3dAt(2));
+            Assert.Equal("OBM-4", TestDrawing.Value(AutoCADXrecord.GetData(mat.ObjectId), "Product number"));
+        }
+
+        [Fact]
+        public void MatJigLaysTheReversedStripBesideTheFirstNotOverIt()
+        {
+            TestDrawing.Start("0,0", "2,0", "-1,0.6", "");
+
+            MatJig.RunMatJig(TestDrawing.MatFamily());
+
+            BlockReference mat = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
+            List<Polyline> pieces = TestDrawing.BlockContents(mat).Cast<Polyline>().ToList();
+            Assert.Equal(3, pieces.Count);
+            Assert.All(Enumerable.Range(0, 4), i => Assert.InRange(pieces[2].GetPoint3dAt(i).Y, 0.6 - 1e-9, 1.1 + 1e-9));
+        }
+
+        [Fact]
+        public void HandednessKeywordPutsTheArcMatOnTheOtherSideAndPlacesIt()
+        {
+            TestDrawing.Start("10,10", "a", "h", "12,11.6", "14,10", "");
+
+            MatJig.RunMatJig(TestDrawing.MatFamily());
+
+            BlockReference mat = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
+            Polyline arc = Assert.IsType<Polyline>(Assert.Single(TestDrawing.BlockContents(mat)));
+            Assert.True(arc.GetPoint3dAt(3).Y < 10);
             Assert.Equal("OBM-4", TestDrawing.Value(AutoCADXrecord.GetData(mat.ObjectId), "Product number"));
         }
 

@@ -12,7 +12,8 @@ namespace Autodesk.AutoCAD.EditorInput
     /// <summary>
     /// The command line of a document. Every prompt is answered by a typed line on standard
     /// input: "x,y" or "x,y,z" a point, a number a distance or an angle (degrees), a word a keyword
-    /// (full name or capital letters) or a string, an empty line Enter, the end of input Cancel.
+    /// (full name or capital letters) or a string, an empty line Enter, the end of input Cancel;
+    /// in a drag, "~x,y" moves the cursor without a click.
     /// </summary>
     public sealed partial class Editor
     {
@@ -124,7 +125,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
         /// <summary>
         /// Reads one typed line through the jig's Sampler; when that input and the Sampler are OK,
-        /// Update runs once.
+        /// Update runs once. A move of the cursor ("~x,y") then goes on reading input for the same
+        /// drag, as a mouse move does; any other input ends the drag.
         /// </summary>
         public PromptResult Drag(Jig jig)
         {
@@ -141,7 +143,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 case PromptStatus.OK:
                     if (samplerStatus == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel);
                     if (samplerStatus == SamplerStatus.OK) jig.RunUpdate();
-                    return new PromptResult(PromptStatus.OK);
+                    return prompts.IsCursorMove ? Drag(jig) : new PromptResult(PromptStatus.OK);
                 default:
                     return new PromptResult(PromptStatus.Cancel);
             }

@@ -110,6 +110,9 @@ namespace Autodesk.AutoCAD.EditorInput
 
         internal PromptResult LastResult { get; private set; }
 
+        /// <summary>True when the last input was a move of the cursor ("~x,y"), not a click.</summary>
+        internal bool IsCursorMove { get; private set; }
+
         public PromptPointResult AcquirePoint(JigPromptPointOptions options)
         {
             var result = Acquire(options, line =>
@@ -162,7 +165,7 @@ namespace Autodesk.AutoCAD.EditorInput
             return result;
         }
 
-        private static T Acquire<T>(JigPromptOptions options, Func<string, T> parse, Func<PromptStatus, string, T> make) where T : PromptResult
+        private T Acquire<T>(JigPromptOptions options, Func<string, T> parse, Func<PromptStatus, string, T> make) where T : PromptResult
         {
             while (true)
             {
@@ -177,7 +180,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
                 string keyword = CommandLine.MatchKeyword(line, options.KeywordList);
                 if (keyword != null) return make(PromptStatus.Keyword, keyword);
-                var parsed = parse(line);
+                IsCursorMove = line.StartsWith("~");
+                var parsed = parse(IsCursorMove ? line.Substring(1) : line);
                 if (parsed != null) return parsed;
                 CommandLine.Invalid();
             }
