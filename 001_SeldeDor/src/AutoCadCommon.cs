@@ -348,9 +348,9 @@ public static partial class AutoCadCommon
         using DocumentLock documentLock = Application.DocumentManager.MdiActiveDocument.LockDocument();
         Database database = HostApplicationServices.WorkingDatabase;
         using Transaction transaction = database.TransactionManager.StartTransaction();
-        // The transaction is disposed when this method returns, so the returned polyline is read
-        // outside it.
-        return transaction.GetObject(objectId, OpenMode.ForRead) as Polyline;
+        // The transaction is disposed when this method returns, so a copy that stays readable is
+        // returned.
+        return (transaction.GetObject(objectId, OpenMode.ForRead) as Polyline)?.Clone() as Polyline;
     }
 
     /// <summary>
@@ -843,8 +843,8 @@ public static partial class AutoCadCommon
                 break;
             }
 
-            // Parsing uses the current culture while the default is shown in the invariant format.
-            if (double.TryParse(promptResult.StringResult, out double val))
+            // Parsed in the invariant format that the default is shown in.
+            if (double.TryParse(promptResult.StringResult, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
             {
                 // Values below 0.02 are rejected.
                 if (val >= 0.02)
@@ -885,9 +885,11 @@ public static partial class AutoCadCommon
         {
             case SegmentType.Arc:
                 CircularArc3d arc3D = polyline.GetArcSegmentAt(index);
-                // The arc case moves by the full next length along the end angle, unlike the line
-                // case, which adds only the difference.
-                temp = GeometryUtils.GetPolarPoint(polylineEnd, arc3D.EndAngle, nextLength);
+                // Like the line case, the end moves by the difference along the arc's direction
+                // at its end: the radius there turned a quarter towards the bulge's side.
+                temp = GeometryUtils.GetPolarPoint(polylineEnd,
+                    arc3D.Center.GetVectorTo(polylineEnd).AngleOnPlane(plane) + (polyline.GetBulgeAt(index) > 0 ? Math.PI / 2 : -Math.PI / 2),
+                    nextLength - productLength);
                 break;
             case SegmentType.Line:
                 LineSegment3d lineSegment = polyline.GetLineSegmentAt(index);
@@ -1056,6 +1058,11 @@ public static partial class AutoCadCommon
                     continue;
                 }
 
+                // A first segment has no previous vertex, so its arc's own direction at the start
+                // is taken before the cut.
+                Vector3d firstArcTangent = i == 0 && polyline.GetSegmentType(0) == SegmentType.Arc
+                    ? polyline.GetArcSegmentAt(0).GetTangent(polyline.StartPoint).Direction
+                    : default;
                 polyline.SetPointAt(i + 1, cutPoint.Convert2d(plane));
                 if (polyline.GetSegmentType(i) == SegmentType.Arc)
                 {
@@ -1063,9 +1070,8 @@ public static partial class AutoCadCommon
                     {
                         Point3d arcStart = polyline.GetPoint3dAt(i);
                         Point3d arcEnd = polyline.GetPoint3dAt(i + 1);
-                        // The incoming direction comes from the previous vertex; at i = 0 this
-                        // throws and the bulge is kept.
-                        Vector3d tangent = polyline.GetPoint3dAt(i - 1).GetVectorTo(arcStart);
+                        // The incoming direction comes from the previous vertex.
+                        Vector3d tangent = i > 0 ? polyline.GetPoint3dAt(i - 1).GetVectorTo(arcStart) : firstArcTangent;
                         if (Math.Abs(tangent.X) < 0.0001 && Math.Abs(tangent.Y) < 0.0001 &&
                             Math.Abs(tangent.Z) < 0.0001)
                         {

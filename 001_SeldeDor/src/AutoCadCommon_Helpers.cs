@@ -191,7 +191,7 @@ public static partial class AutoCadCommon
                 bool is45Degs = GeometryUtils.IsOnTheRight(arc.StartPoint, GetPointAtMat(mat, 1, plane, 500, true), arc.Center);
                 double wcsAngle = ucs.CoordinateSystem3d.Xaxis.GetAngleTo(arc.Center.GetVectorTo(indexOfEndMat == 2
                     ? arc.StartPoint
-                    : arc.EndPoint));
+                    : arc.EndPoint), ucs.CoordinateSystem3d.Zaxis);
                 int sign = (is45Degs && indexOfEndMat == 1) || (!is45Degs && indexOfEndMat == 2)
                     ? -1
                     : 1;

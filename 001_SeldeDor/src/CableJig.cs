@@ -98,9 +98,9 @@ namespace SeldeDor
             markers = new List<Circle>();
             // create the plane
             plane = new Plane(Point3d.Origin, vectorZ);
-            // The angle is always between 0 and pi. It does not tell whether the UCS is rotated
-            // clockwise or counterclockwise.
-            coordsAngleRad = ((Vector3d)Vector3d.XAxis).GetAngleTo(this.ccs.CoordinateSystem3d.Xaxis);
+            // The angle is measured counterclockwise about Z, so a UCS rotated clockwise gives
+            // more than pi.
+            coordsAngleRad = ((Vector3d)Vector3d.XAxis).GetAngleTo(this.ccs.CoordinateSystem3d.Xaxis, Vector3d.ZAxis);
 
             // set the properties of the entity we hold
             var poly = Entity as Polyline;
@@ -561,11 +561,12 @@ namespace SeldeDor
                             }
 
                             // A free-drawing run that fails or is cancelled ends the whole command
-                            // and disposes of the polyline.
+                            // and disposes of the polyline and the jig.
                             if (!jig.freeModeStatus)
                             {
                                 userHasEndedDrawing = true;
                                 jig.Entity.Dispose();
+                                jig.Dispose();
                                 return jig.Entity;
                             }
                         }

@@ -45,8 +45,8 @@ namespace SeldeDor
             // Mats are moved so each starts at the running base point; the first mat stays where
             // it is.
             var basePoint = closedMats.FirstOrDefault().StartPoint;
-            // Throws when no two-vertex polyline is present, even if the list holds only mats.
-            var endPoint = matPolylines.FirstOrDefault(c => c.NumberOfVertices == 2).StartPoint;
+            // Without a two-vertex polyline the list holds only mats, which chain end to start.
+            var endPoint = matPolylines.FirstOrDefault(c => c.NumberOfVertices == 2)?.StartPoint ?? basePoint;
 
             foreach (var closedMat in matPolylines)
             {
@@ -69,6 +69,8 @@ namespace SeldeDor
                     closedMat.SetPointAt(1, GeometryUtils.GetPolarPoint(startPoint, angleBase, newLength).Convert2d(plane));
                     endPoint = GeometryUtils.GetPolarPoint(lastPoint, angleBase, newLength);
                     closedMat.SetPointAt(2, endPoint.Convert2d(plane));
+                    // A mat that directly follows this one starts at its end.
+                    basePoint = endPoint;
                 }
                 else
                 {
@@ -105,7 +107,9 @@ namespace SeldeDor
                     continue;
                 }
                 var angleToCompare = closedMat.StartPoint.GetVectorTo(closedMat.GetPoint3dAt(1)).AngleOnPlane(plane);
-                if (Math.Abs(angleActual - angleToCompare) < 0.005 || Math.Abs(angleActual - angleToCompare + Math.PI) < 0.005 || Math.Abs(angleActual - angleToCompare - Math.PI) < 0.005)
+                // Angles run from 0 to 2π, so a difference near 2π is the same direction too.
+                var angleDifference = Math.Abs(angleActual - angleToCompare) % Math.PI;
+                if (angleDifference < 0.005 || Math.PI - angleDifference < 0.005)
                     continue;
                 return false;
             }

@@ -84,10 +84,12 @@ namespace SeldeDor
                     case PromptStatus.Keyword:
                         {
                             // Any keyword drops the working pair and clears markers, without
-                            // snapping the end to a length.
+                            // snapping the end to a length; drawing that goes on gets a new pair.
                             freeCableJig.EndDrawing(false, true);
                             if (resFreeJig.StringResult.ToUpper().Equals("FAST"))
                                 freeCableJig.continueFreeDrawing = false;
+                            else if (freeCableJig.continueFreeDrawing)
+                                freeCableJig.AddDummyVertex();
                             freeDrawingStatus = false;
                             continue;
                         }
@@ -133,7 +135,10 @@ namespace SeldeDor
             // Nothing was added in free mode and drawing did not end here, so the fast-mode
             // polyline is left unchanged.
             if (result.NumberOfVertices <= polylineInFastDrawing.NumberOfVertices && !endAfterFreeMode)
+            {
+                result.Dispose();
                 return true;
+            }
 
             // Grows the target to the same vertex count; the placeholder vertices are overwritten
             // by the copy loop below.
@@ -148,6 +153,8 @@ namespace SeldeDor
                 polylineInFastDrawing.SetBulgeAt(i, result.GetBulgeAt(i));
             }
 
+            // The clone the jig drew on is released once copied back.
+            result.Dispose();
             return !freeDrawingStatus;
         }
 
@@ -288,6 +295,7 @@ namespace SeldeDor
             {
                 cable.SetPointAt(cable.NumberOfVertices - 1, cursorPoint.Convert2d(plane));
                 cable.SetPointAt(cable.NumberOfVertices - 2, cursorPoint.Convert2d(plane));
+                arc?.Dispose();
                 return false;
             }
 

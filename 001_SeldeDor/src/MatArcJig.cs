@@ -492,9 +492,10 @@ namespace SeldeDor
             if (this.Entity is not Polyline polyline)
                 return false;
 
-            if (adjustFinalVertex)
+            // Only arc pieces are extended, so nothing is adjusted before the first one is laid.
+            if (adjustFinalVertex && this.matIds.ContainsValue(ProductShape.Arc))
             {
-                // Only arc pieces are extended. Connectors in the same dictionary are skipped.
+                // Connectors in the same dictionary are skipped.
                 ObjectId lastMatPieceId = this.matIds.Last(m => m.Value == ProductShape.Arc).Key;
                 if (!AutoCadCommon.ExtendMat(lastMatPieceId, family, lengthList, plane, ucs, lastLengthReached))
                 {
@@ -595,14 +596,14 @@ namespace SeldeDor
             // connector is made.
             this.SetStartPoint(startPoint);
 
-            // With nothing left, the list is rebuilt relative to the length without the connector,
-            // the connector length is taken off the total, and drawing is ended with the last
-            // length treated as reached.
+            // With nothing left, the list is rebuilt relative to the total laid without the
+            // connector, the connector length is taken off the total, and drawing is ended with the
+            // last length treated as reached.
             bool lastLengthReached = this.lengthList.Count == 0;
             if (lastLengthReached)
             {
                 this.lengthList = family.GetVariantLengthList();
-                this.lengthList = this.lengthList.Select(len => len - (length - family.MinCcM)).ToList();
+                this.lengthList = this.lengthList.Select(len => len - (this.totalLength - family.MinCcM)).ToList();
                 this.lengthList.RemoveAll(val => val < 0);
                 this.totalLength -= family.MinCcM;
                 this.EndDrawing(family, lastIsMat, true);
@@ -749,12 +750,13 @@ namespace SeldeDor
             this.middlePoint = AutoCadCommon.GetPointAtMat(polyline, arbitrarilySmall, this.plane, this.matWidth, true);
 
             result = AutoCadCommon.SetPointsAccordingToLengthMarkers(polyline, plane, ref matIds, lastAcceptedLengthMarkOnSnippet, lastAcceptedLengthMarkOnPrevSnippet);
-            // The middle point is restored only on success. On failure the temporary point stays.
+            // On success the arc is rebuilt through the temporary point; the middle point is
+            // restored either way.
             if (result)
             {
                 this.SetBulges(polyline);
-                this.middlePoint = middlePointTemp;
             }
+            this.middlePoint = middlePointTemp;
             return result;
         }
 

@@ -158,7 +158,7 @@ namespace SeldeDor
             plane = new Plane(Point3d.Origin, normal);
 
             // It is computed once. A UCS change during the command is not picked up.
-            coordsAngleRad = Vector3d.XAxis.GetAngleTo(this.ccs.CoordinateSystem3d.Xaxis);
+            coordsAngleRad = Vector3d.XAxis.GetAngleTo(this.ccs.CoordinateSystem3d.Xaxis, Vector3d.ZAxis);
 
             if (Entity is Polyline p)
             {
@@ -569,8 +569,8 @@ namespace SeldeDor
             // to the reserve before the mat is extended.
             ResolveLastCompound(family);
 
-            // extend last straight length mat
-            ObjectId lastStraightMatId = objectIds.Last(m => m.Value == ProductShape.Straight).Key;
+            // extend last straight length mat (there is none when only arcs or cables were laid)
+            ObjectId lastStraightMatId = objectIds.LastOrDefault(m => m.Value == ProductShape.Straight).Key;
             // The mat is extended only when the layout ends in a straight strip, directly or
             // followed by a compound.
             bool extendLastMat = objectIds.Last().Value == ProductShape.Straight ||

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -103,6 +104,18 @@ namespace SeldeDor.Tests
             Assert.Equal(352.7, bill[1].Resistance);
             Assert.Equal(150, bill[1].Power);
             Assert.Equal(2.5, bill[1].ColdCableLength);
+
+            // The product data holds decimal points on a comma-decimal locale too.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(352.7, new BillManagerForAutoCad().GetBill()[1].Resistance);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

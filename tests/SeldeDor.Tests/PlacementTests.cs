@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -46,6 +47,13 @@ namespace SeldeDor.Tests
             Assert.Equal(Math.Tan(Math.PI / 8), drawn.GetBulgeAt(1), 2);
             Assert.True(drawn.EndPoint.Y > 15);
             Assert.Equal("OBC-20", TestDrawing.Value(AutoCADXrecord.GetData(cable.ObjectId), "Product number"));
+
+            // Undo takes back the last free point only, and drawing goes on from the one before.
+            TestDrawing.Start("0,0", "5,0", "free", "8,3", "8,6", "u", "5,20");
+            CableJig.RunCableJig(TestDrawing.CableFamily());
+            drawn = (Polyline)TestDrawing.BlockContents(Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer))).Single();
+            Assert.Equal(6, drawn.NumberOfVertices);
+            Assert.Equal(new Point3d(8, 3, 0), drawn.GetPoint3dAt(3));
         }
 
         [Fact]
@@ -113,6 +121,17 @@ namespace SeldeDor.Tests
             Assert.True(arc.GetBulgeAt(0) < 0);
             Assert.Equal(4, AutoCadCommon.GetPolylineLength(arc), 6);
             Assert.Equal("OBM-4", TestDrawing.Value(AutoCADXrecord.GetData(mat.ObjectId), "Product number"));
+
+            // Enter before any arc is laid places nothing.
+            TestDrawing.Start("10,10", "a", "");
+            MatJig.RunMatJig(TestDrawing.MatFamily());
+            Assert.Empty(TestDrawing.Entities<Entity>(ProductLayer));
+
+            // A mat of an arc alone, ended with Enter back in straight mode.
+            TestDrawing.Start("10,10", "a", "10.95,10.95", "11.9,10", "t", "");
+            MatJig.RunMatJig(TestDrawing.MatFamily());
+            mat = Assert.Single(TestDrawing.Entities<BlockReference>(ProductLayer));
+            Assert.Equal("OBM-3", TestDrawing.Value(AutoCADXrecord.GetData(mat.ObjectId), "Product number"));
         }
 
         [Fact]
@@ -168,6 +187,11 @@ namespace SeldeDor.Tests
         {
             Assert.Equal(new Point3d(10, 0, 0), AutoCadCommon.ExtendCable(TestDrawing.Polyline(0, 0, 9.8, 0), 9.8, 10, TestDrawing.Plane));
             Assert.Equal(new Point3d(9.6, 0, 0), AutoCadCommon.ExtendCable(TestDrawing.Polyline(0, 0, 9.6, 0), 9.6, 10, TestDrawing.Plane));
+
+            // A half circle ending at (2, 0) runs on along +Y.
+            Polyline arcCable = TestDrawing.Polyline(0, 0, 2, 0);
+            arcCable.SetBulgeAt(0, 1);
+            Assert.True(new Point3d(2, 3.2 - Math.PI, 0).IsEqualTo(AutoCadCommon.ExtendCable(arcCable, Math.PI, 3.2, TestDrawing.Plane)));
         }
 
         [Fact]
@@ -183,6 +207,32 @@ namespace SeldeDor.Tests
             List<Point3d> strip = AutoCadCommon.GetPolylinePoints(stripId);
             Assert.True(strip[1].IsEqualTo(new Point3d(3, 0, 0)));
             Assert.True(strip[2].IsEqualTo(new Point3d(3, 0.5, 0)));
+
+            // An arc mat of 3.9 m on a radius of 2, turning clockwise below the X axis, goes on
+            // along its circle by 0.1 m.
+            double angle = 1.95;
+            Polyline arcMat = Closed(TestDrawing.Polyline(2, 0, 2 * Math.Cos(-angle), 2 * Math.Sin(-angle), 2.5 * Math.Cos(-angle), 2.5 * Math.Sin(-angle), 2.5, 0));
+            arcMat.SetBulgeAt(0, -Math.Tan(angle / 4));
+            arcMat.SetBulgeAt(2, Math.Tan(angle / 4));
+            ObjectId arcMatId = AutoCadCommon.SetEntityToDrawing(arcMat);
+            Assert.True(AutoCadCommon.ExtendMat(arcMatId, family, [-1.9, -0.9, 0.1], TestDrawing.Plane, Matrix3d.Identity, false));
+            Assert.True(new Point3d(2 * Math.Cos(-angle - 0.05), 2 * Math.Sin(-angle - 0.05), 0).IsEqualTo(AutoCadCommon.GetPolylinePoints(arcMatId)[1]));
+        }
+
+        [Fact]
+        public void AskSafetyDistanceTakesTheShownDefaultOnACommaDecimalLocale()
+        {
+            TestDrawing.Start("");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.1, AutoCadCommon.AskSafetyDistance(0.1));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -209,12 +259,18 @@ namespace SeldeDor.Tests
             List<Circle> offCable = [new Circle(new Point3d(1, 1, 0), Vector3d.ZAxis, 0.05)];
             Assert.True(AutoCadCommon.BreakToLastLengthMarker(cable, true, true, offCable, TestDrawing.Plane, Matrix3d.Identity));
             Assert.Equal(3, cable.NumberOfVertices);
+
+            // Cut at the middle of a half circle that is the first segment, it is a quarter circle.
+            Polyline arcCable = TestDrawing.Polyline(0, 0, 2, 0);
+            arcCable.SetBulgeAt(0, 1);
+            Assert.False(AutoCadCommon.BreakToLastLengthMarker(arcCable, true, true, [new Circle(new Point3d(1, -1, 0), Vector3d.ZAxis, 0.05)], TestDrawing.Plane, Matrix3d.Identity));
+            Assert.Equal(Math.Tan(Math.PI / 8), arcCable.GetBulgeAt(0), 6);
         }
 
         [Fact]
         public void AskEvenGivesParallelMatsTheirAverageLengthOnlyWhenAccepted()
         {
-            TestDrawing.Start("No", "Y");
+            TestDrawing.Start("No", "Y", "Y");
             List<Polyline> layout() =>
             [
                 Closed(TestDrawing.Polyline(0, 0, 4, 0, 4, 0.5, 0, 0.5)),
@@ -230,6 +286,12 @@ namespace SeldeDor.Tests
             Distribution.AskEven(accepted, TestDrawing.Plane);
             Assert.Equal(5, accepted[0].StartPoint.DistanceTo(accepted[0].GetPoint3dAt(1)), 6);
             Assert.Equal(5, accepted[2].StartPoint.DistanceTo(accepted[2].GetPoint3dAt(1)), 6);
+
+            // Mats without a connecting line chain end to start.
+            List<Polyline> matsOnly = [layout()[0], Closed(TestDrawing.Polyline(4, 0.5, -2, 0.5, -2, 1, 4, 1))];
+            Distribution.AskEven(matsOnly, TestDrawing.Plane);
+            Assert.Equal(new Point3d(5, 0.5, 0), matsOnly[1].StartPoint);
+            Assert.Equal(new Point3d(0, 0.5, 0), matsOnly[1].GetPoint3dAt(1));
         }
 
         private static Polyline Closed(Polyline polyline)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using SeldeDor.Models;
@@ -61,22 +62,23 @@ namespace SeldeDor.BillOfMaterials
 
                     var cablelengthString = productData.Single(item => ValidColdCable(item.Title)).Value;
                     cablelengthString = cablelengthString.TrimEnd('m');
-                    // A parse failure leaves the value at 0 instead of skipping the product.
-                    double.TryParse(cablelengthString, out var cablelengthDecimal);
+                    // A parse failure leaves the value at 0 instead of skipping the product. The
+                    // values are stored with a decimal point whatever the locale.
+                    double.TryParse(cablelengthString, NumberStyles.Float, CultureInfo.InvariantCulture, out var cablelengthDecimal);
 
                     var powerString = productData.Single(item => ValidPower(item.Title)).Value;
                     powerString = powerString.TrimEnd('W');
-                    double.TryParse(powerString, out var powerDecimal);
+                    double.TryParse(powerString, NumberStyles.Float, CultureInfo.InvariantCulture, out var powerDecimal);
 
                     var resistanceString = productData.Single(item => ValidResistance(item.Title)).Value;
                     // TrimEnd with characters removes any trailing 'O', 'h' or 'm' characters, not
                     // the word as a whole; the second pass strips "Ω" when the first parse fails.
                     resistanceString = resistanceString.TrimEnd("Ohm".ToCharArray());
 
-                    if (!double.TryParse(resistanceString, out var resistanceDecimal))
+                    if (!double.TryParse(resistanceString, NumberStyles.Float, CultureInfo.InvariantCulture, out var resistanceDecimal))
                     {
                         resistanceString = resistanceString.TrimEnd("Ω".ToCharArray());
-                        double.TryParse(resistanceString, out resistanceDecimal);
+                        double.TryParse(resistanceString, NumberStyles.Float, CultureInfo.InvariantCulture, out resistanceDecimal);
                     }
 
                     billList.Add(new BillElem

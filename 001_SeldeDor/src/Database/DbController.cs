@@ -317,8 +317,7 @@ namespace SeldeDor.Database
             else
               return (T) Convert.ChangeType((object) x5, typeof (T));
           // A string attribute can be asked for as a double. If TryParse fails, the result is 0
-          // and not an exception. The parse uses the current culture, so a decimal point in the
-          // stored text may be read differently on other locales.
+          // and not an exception. The stored text has a decimal point on every locale.
           case "string":
             string x6 = string.Empty;
             if (typeof (T) == typeof (double))
@@ -328,7 +327,7 @@ namespace SeldeDor.Database
               else
               {
                 double x7;
-                double.TryParse(x6, out x7);
+                double.TryParse(x6, NumberStyles.Float, CultureInfo.InvariantCulture, out x7);
                 return (T) Convert.ChangeType((object) x7, typeof (T));
               }
             }

@@ -34,6 +34,8 @@ namespace SeldeDor.Db
         {
             try
             {
+                // Each call reads the families afresh.
+                ProductFamilies = new List<ProductFamily>();
                 // New=False makes opening fail rather than create an empty database when the file
                 // is absent.
                 using (var connection = new SQLiteConnection("Data Source=" + DatabaseFile + ";Version=3;New=False"))
@@ -52,8 +54,6 @@ namespace SeldeDor.Db
                     connection.Close();
                 }
 
-                // Results accumulate in ProductFamilies across calls, so calling this twice on one
-                // instance adds every family a second time.
                 return ProductFamilies;
             }
             catch (Exception ex)

@@ -50,6 +50,8 @@ namespace SeldeDor.Ribbon
 
         public void RemoveRibbon()
         {
+            // A removed ribbon is not rebuilt when the ribbon initializes again.
+            ComponentManager.ItemInitialized -= this.ComponentManagerItemInitialized;
             try
             {
                 // - PanelName can be null for individual RibbonButton commands
@@ -117,8 +119,9 @@ namespace SeldeDor.Ribbon
                 foreach (var commandData in commandDataList)
                 {
                     // - Some button don't use panel, RibbonButton for example. Nulls are allowed
-                    // - Each RibbonButton is in the same panel
-                    if (!string.IsNullOrEmpty(commandData.PanelName))
+                    // - Each RibbonButton is in the same panel, the customer's one when the first
+                    //   entry has no panel name
+                    if (!string.IsNullOrEmpty(commandData.PanelName) || this.ribbonPanel == null)
                         this.ribbonPanel = this.GetPluginRibbonPanel(commandData.PanelName);
 
                     if (commandData.CommandType == typeof(RibbonMenuButton))
@@ -166,8 +169,7 @@ namespace SeldeDor.Ribbon
         /// </returns>
         private RibbonPanel GetPluginRibbonPanel(string panelName)
         {
-            // Callers in this class pass only non-empty names. A null name falls back to the
-            // customer name.
+            // A null name, given for an entry without a panel, falls back to the customer name.
             if (panelName == null)
             {
                 panelName = this.customerName;
@@ -257,7 +259,7 @@ namespace SeldeDor.Ribbon
             foreach (var item in ribbonPanel.Source.Items)
             {
                 // When the button already exists, just return existing button.
-                if (!string.IsNullOrEmpty(item.Name) && item.Name.Contains(button.Name) && (item as RibbonButton) != null)
+                if (!string.IsNullOrEmpty(item.Name) && item.Name.Equals(button.Name) && (item as RibbonButton) != null)
                 {
                     return item as RibbonButton;
                 }

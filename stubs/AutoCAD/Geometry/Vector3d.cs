@@ -55,6 +55,13 @@ public partial struct Vector3d : IEquatable<Vector3d>
         return Math.Atan2(cross, dot);
     }
 
+    /// <summary>Angle from this vector to the other, counterclockwise about the reference vector, 0 to 2π.</summary>
+    public double GetAngleTo(Vector3d vector, Vector3d referenceVector)
+    {
+        double angle = GetAngleTo(vector);
+        return CrossProduct(vector).DotProduct(referenceVector) < 0 ? (2 * Math.PI) - angle : angle;
+    }
+
     /// <summary>
     /// Angle of the vector projected onto the plane, measured from the plane's X axis
     /// counterclockwise about its normal, 0 to 2π. The plane's axes follow the arbitrary-axis rule
