@@ -107,7 +107,7 @@ namespace SeldeDor.Db
             // that failed.
             var primaryKeyId = 0;
             var productCode = string.Empty;
-            var familyDescriptionGermany = string.Empty;
+            var familyDescriptionGer = string.Empty;
             var familyDescriptionEng = string.Empty;
             var productType = string.Empty;
             var applicationArea = string.Empty;
@@ -122,26 +122,26 @@ namespace SeldeDor.Db
                 {
                     while (reader.Read())
                     {
-                        primaryKeyId = reader.GetInt32(0);
-                        productCode = reader.GetString(1);
-                        familyDescriptionGermany = reader.GetString(2);
-                        familyDescriptionEng = reader.GetString(3);
-                        productType = reader.GetString(4);
-                        applicationArea = reader.GetString(5);
-                        coldCableLength = reader.GetDouble(6);
+                        primaryKeyId = reader.GetInt32((int)CableFamilyColumn.PrimaryKeyId);
+                        productCode = reader.GetString((int)CableFamilyColumn.ProductCode);
+                        familyDescriptionGer = reader.GetString((int)CableFamilyColumn.DescriptionGer);
+                        familyDescriptionEng = reader.GetString((int)CableFamilyColumn.DescriptionEng);
+                        productType = reader.GetString((int)CableFamilyColumn.Type);
+                        applicationArea = reader.GetString((int)CableFamilyColumn.ApplicationType);
+                        coldCableLength = reader.GetDouble((int)CableFamilyColumn.ColdCableLengthM);
                         // Thickness and safety distance are stored in millimetres and converted to
                         // metres here, e.g. 6 becomes 0.006.
-                        cableThickness = reader.GetDouble(7) / 1000.0;
-                        // Column 9 is read before column 8; the column order in the table does not
+                        cableThickness = reader.GetDouble((int)CableFamilyColumn.CableThicknessMm) / 1000.0;
+                        // VoltageV is read before MinCc; the column order in the table does not
                         // match the property order.
-                        voltage = reader.GetInt16(9);
-                        safetyDistance = reader.GetDouble(8) / 1000.0;
+                        voltage = reader.GetInt16((int)CableFamilyColumn.VoltageV);
+                        safetyDistance = reader.GetDouble((int)CableFamilyColumn.MinCc) / 1000.0;
 
                         var family = new ProductFamily
                         {
                             PrimaryKeyId = primaryKeyId,
                             ProductCode = productCode,
-                            FamilyDescriptionGer = familyDescriptionGermany,
+                            FamilyDescriptionGer = familyDescriptionGer,
                             FamilyDescriptionEng = familyDescriptionEng,
                             ProductType = productType,
                             ApplicationArea = applicationArea,
@@ -184,18 +184,18 @@ namespace SeldeDor.Db
                 {
                     while (reader.Read())
                     {
-                        primaryKeyId = reader.GetInt32(0);
-                        familyId = reader.GetInt32(1);
-                        productCode = reader.GetString(2);
-                        variantDescriptionGer = reader.GetString(3);
-                        variantDescriptionEng = reader.GetString(4);
-                        articleId = reader.GetString(5);
-                        length = reader.GetDouble(6);
-                        // Both LengthM and CableLengthM come from column 6 for cables; mats take
-                        // cable length from its own column.
-                        cableLength = reader.GetDouble(6);
-                        resistance = reader.GetDouble(7);
-                        power = reader.GetInt32(8);
+                        primaryKeyId = reader.GetInt32((int)CableVariantColumn.PrimaryKeyId);
+                        familyId = reader.GetInt32((int)CableVariantColumn.FamilyId);
+                        productCode = reader.GetString((int)CableVariantColumn.ProductCode);
+                        variantDescriptionGer = reader.GetString((int)CableVariantColumn.DescriptionGer);
+                        variantDescriptionEng = reader.GetString((int)CableVariantColumn.DescriptionEng);
+                        articleId = reader.GetString((int)CableVariantColumn.ArticleId);
+                        length = reader.GetDouble((int)CableVariantColumn.CableLengthM);
+                        // Both LengthM and CableLengthM come from the same column for cables; mats
+                        // take cable length from its own column.
+                        cableLength = reader.GetDouble((int)CableVariantColumn.CableLengthM);
+                        resistance = reader.GetDouble((int)CableVariantColumn.Resistance);
+                        power = reader.GetInt32((int)CableVariantColumn.ActivePower);
 
                         var variant = new Cable
                         {
@@ -237,14 +237,14 @@ namespace SeldeDor.Db
         {
             var primaryKeyId = 0;
             var productCode = string.Empty;
-            var familyDescriptionGermany = string.Empty;
+            var familyDescriptionGer = string.Empty;
             var familyDescriptionEng = string.Empty;
             var productType = string.Empty;
             var applicationArea = string.Empty;
             double coldCableLength = 0;
             double cableThickness = 0;
             double matThickness = 0;
-            double matArea = 0;
+            double cablePerMatMeter = 0;
             double matWidth = 0;
             short voltage = 0;
             double safetyDistance = 0;
@@ -255,37 +255,36 @@ namespace SeldeDor.Db
                 {
                     while (reader.Read())
                     {
-                        primaryKeyId = reader.GetInt32(0);
-                        productCode = reader.GetString(1);
-                        familyDescriptionGermany = reader.GetString(2);
-                        familyDescriptionEng = reader.GetString(3);
-                        productType = reader.GetString(4);
-                        applicationArea = reader.GetString(5);
-                        coldCableLength = reader.GetDouble(6);
-                        cableThickness = reader.GetDouble(7) / 1000.0;
-                        // Column 8 is skipped here and read last as the safety distance; columns 9
-                        // to 12 hold mat data.
-                        matThickness = reader.GetDouble(9) / 1000.0;
-                        // The matArea column is stored as cable length per mat metre.
-                        matArea = reader.GetDouble(10);
+                        primaryKeyId = reader.GetInt32((int)MatFamilyColumn.PrimaryKeyId);
+                        productCode = reader.GetString((int)MatFamilyColumn.ProductCode);
+                        familyDescriptionGer = reader.GetString((int)MatFamilyColumn.DescriptionGer);
+                        familyDescriptionEng = reader.GetString((int)MatFamilyColumn.DescriptionEng);
+                        productType = reader.GetString((int)MatFamilyColumn.Type);
+                        applicationArea = reader.GetString((int)MatFamilyColumn.ApplicationType);
+                        coldCableLength = reader.GetDouble((int)MatFamilyColumn.ColdCableLengthM);
+                        cableThickness = reader.GetDouble((int)MatFamilyColumn.CableThicknessMm) / 1000.0;
+                        // MinCc is skipped here and read last as the safety distance; the columns
+                        // after it hold mat data.
+                        matThickness = reader.GetDouble((int)MatFamilyColumn.MatThicknessMm) / 1000.0;
+                        cablePerMatMeter = reader.GetDouble((int)MatFamilyColumn.CableLengthPerMatMeterM);
                         // Width is read as an integer of millimetres and converted to metres, e.g.
                         // 500 becomes 0.5.
-                        matWidth = reader.GetInt32(11) / 1000.0;
-                        voltage = reader.GetInt16(12);
-                        safetyDistance = reader.GetDouble(8) / 1000.0;
+                        matWidth = reader.GetInt32((int)MatFamilyColumn.MatWidthMm) / 1000.0;
+                        voltage = reader.GetInt16((int)MatFamilyColumn.VoltageV);
+                        safetyDistance = reader.GetDouble((int)MatFamilyColumn.MinCc) / 1000.0;
 
                         var family = new ProductFamily
                         {
                             PrimaryKeyId = primaryKeyId,
                             ProductCode = productCode,
-                            FamilyDescriptionGer = familyDescriptionGermany,
+                            FamilyDescriptionGer = familyDescriptionGer,
                             FamilyDescriptionEng = familyDescriptionEng,
                             ProductType = productType,
                             ApplicationArea = applicationArea,
                             ColdCableLengthM = coldCableLength,
                             CableThicknessM = cableThickness,
                             MatThicknessM = matThickness,
-                            CablePerMatMeterM = matArea,
+                            CablePerMatMeterM = cablePerMatMeter,
                             MatWidthM = matWidth,
                             VoltageV = voltage
                         };
@@ -322,16 +321,16 @@ namespace SeldeDor.Db
                 {
                     while (reader.Read())
                     {
-                        primaryKeyId = reader.GetInt32(0);
-                        familyId = reader.GetInt32(1);
-                        productCode = reader.GetString(2);
-                        variantDescriptionGer = reader.GetString(3);
-                        variantDescriptionEng = reader.GetString(4);
-                        articleId = reader.GetString(5);
-                        length = reader.GetDouble(6);
-                        cableLength = reader.GetDouble(7);
-                        resistance = reader.GetDouble(8);
-                        power = reader.GetInt32(9);
+                        primaryKeyId = reader.GetInt32((int)MatVariantColumn.PrimaryKeyId);
+                        familyId = reader.GetInt32((int)MatVariantColumn.FamilyId);
+                        productCode = reader.GetString((int)MatVariantColumn.ProductCode);
+                        variantDescriptionGer = reader.GetString((int)MatVariantColumn.DescriptionGer);
+                        variantDescriptionEng = reader.GetString((int)MatVariantColumn.DescriptionEng);
+                        articleId = reader.GetString((int)MatVariantColumn.ArticleId);
+                        length = reader.GetDouble((int)MatVariantColumn.MatLengthM);
+                        cableLength = reader.GetDouble((int)MatVariantColumn.CableLengthM);
+                        resistance = reader.GetDouble((int)MatVariantColumn.Resistance);
+                        power = reader.GetInt32((int)MatVariantColumn.ActivePower);
 
                         // Mat variants are created as Cable objects, so type checks against Mat
                         // never match products read here.
