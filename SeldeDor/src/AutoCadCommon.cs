@@ -38,7 +38,7 @@ public static partial class AutoCadCommon
         List<Polyline> polylist = [pline];
         // Symbols are created before the block so the first returned symbol can be used to place
         // the block below it in draw order.
-        List<Entity> rpWayMarks = Symbol.CreateSymbolForPolylines(transaction, polylist, plane, ccs, out int productIndex);
+        List<Entity> symbolEntities = Symbol.CreateSymbolForPolylines(transaction, polylist, plane, ccs, out int productIndex);
 
         // Lisätään blokkiin pline - jokainen polyline omaan blokki-instanssiinsa. Suunta annetaan tulosymbolin suunnan avulla.
         ObjectId blockId = ObjectId.Null;
@@ -55,10 +55,10 @@ public static partial class AutoCadCommon
             // A product matches when its length is within 0.1 of the drawn length; for example
             // 4.95 matches a 5.0 product, 4.89 does not. No match leaves the product data
             // untouched and passes null to the Xrecord.
-            Product? alikPrd = family.Products.Find(p => Math.Abs(p.LengthM - length) < 0.1);
-            if (alikPrd != null)
+            Product? matchingProduct = family.Products.Find(p => Math.Abs(p.LengthM - length) < 0.1);
+            if (matchingProduct != null)
             {
-                List<ProductDataItem> prdData = alikPrd.GetProductData();
+                List<ProductDataItem> prdData = matchingProduct.GetProductData();
                 string indexTitle = Resources.Str_ProductInfo_Title_Index;
                 // The index entry is added once and then overwritten, so repeated appends never
                 // create duplicate index rows.
@@ -72,7 +72,7 @@ public static partial class AutoCadCommon
                     prdData[index].Value = productIndex.ToString();
                 }
 
-                alikPrd.SetProductData(prdData);
+                matchingProduct.SetProductData(prdData);
             }
 
             origin = pline.StartPoint;
@@ -82,8 +82,8 @@ public static partial class AutoCadCommon
             // The polyline itself, not a copy, is moved into the block definition; it must not
             // already belong to another owner.
             block.AppendEntity(pline);
-            connectedSymbolId = rpWayMarks.Any()
-                ? rpWayMarks.First().ObjectId
+            connectedSymbolId = symbolEntities.Any()
+                ? symbolEntities.First().ObjectId
                 : connectedSymbolId;
 
             // Nyt pline on blokissa. Lisätään blokki blokkitauluun.
@@ -172,13 +172,13 @@ public static partial class AutoCadCommon
             // block are built from them.
             Distribution.AskEven(polys, plane);
             // Luodaan rei´ille symboli ja transformaatio.
-            List<Entity> rpWayMarks = Symbol.CreateSymbolForPolylines(transaction, polys, plane, ccs, out int productIndex);
+            List<Entity> symbolEntities = Symbol.CreateSymbolForPolylines(transaction, polys, plane, ccs, out int productIndex);
 
             ObjectId connectedSymbolId = new();
             // Lisätään blokkiin pline - jokainen polyline omaan blokki-instanssiinsa. Suunta annetaan tulosymbolin suunnan avulla.
-            ObjectId tempId;
+            ObjectId blockId;
             Point3d origin;
-            Product? alikPrd;
+            Product? matchingProduct;
             using (BlockTableRecord block = new())
             {
                 block.Name = AutoCADBlockTable.GetNextFreeName(blockTable, blockName);
@@ -193,10 +193,10 @@ public static partial class AutoCadCommon
                     _ = block.AppendEntity(poly.Clone() as Entity);
                 }
 
-                alikPrd = family.Products.Find(p => Math.Abs(p.LengthM - productLen) < 0.1);
-                if (alikPrd != null)
+                matchingProduct = family.Products.Find(p => Math.Abs(p.LengthM - productLen) < 0.1);
+                if (matchingProduct != null)
                 {
-                    List<ProductDataItem> prdData = alikPrd.GetProductData();
+                    List<ProductDataItem> prdData = matchingProduct.GetProductData();
                     string indexTitle = Resources.Str_ProductInfo_Title_Index;
                     int index = prdData.FindIndex(d => d.Title.Equals(indexTitle));
                     if (index < 0)
@@ -208,12 +208,12 @@ public static partial class AutoCadCommon
                         prdData[index].Value = productIndex.ToString();
                     }
 
-                    alikPrd.SetProductData(prdData);
+                    matchingProduct.SetProductData(prdData);
                 }
 
-                if (rpWayMarks.Any())
+                if (symbolEntities.Any())
                 {
-                    connectedSymbolId = rpWayMarks.First().ObjectId;
+                    connectedSymbolId = symbolEntities.First().ObjectId;
                 }
 
                 // Nyt pline on blokissa. Lisätään blokki blokkitauluun.
@@ -222,7 +222,7 @@ public static partial class AutoCadCommon
                     blockTable.UpgradeOpen();
                 }
 
-                tempId = blockTable.Add(block);
+                blockId = blockTable.Add(block);
                 // The table is downgraded again so the model space lookup below reads it in its
                 // ordinary read state.
                 blockTable.DowngradeOpen();
@@ -236,11 +236,11 @@ public static partial class AutoCadCommon
             }
 
             // Origin pysyy samana, muuten Rotate-jigin mukana alkuperäinen viiva siirtyy alkupään mukaisesti.
-            BlockReference blockItem = new(origin, tempId);
+            BlockReference blockItem = new(origin, blockId);
             _ = AutoCADLayer.SetLayer(blockItem, transaction, database, "Obnera plugin products");
             _ = modelSpaceBtr.AppendEntity(blockItem);
             transaction.AddNewlyCreatedDBObject(blockItem, true);
-            _ = AutoCADXrecord.SetData(alikPrd, transaction, blockItem.Id);
+            _ = AutoCADXrecord.SetData(matchingProduct, transaction, blockItem.Id);
             BlockDrawOrderToBelowOfSymbol(transaction, blockItem.Id, connectedSymbolId);
 
             transaction.Commit();
@@ -686,8 +686,8 @@ public static partial class AutoCadCommon
     public static void StopDrawingToLastLength(Polyline polyline, List<Circle> markers, Plane plane)
     {
         // The last placed marker, found by the same radius rule as IsLastLengthReached.
-        Circle lastLenth = markers.FindLast(m => m.Radius > 0.001);
-        if (lastLenth == null)
+        Circle lastMarker = markers.FindLast(m => m.Radius > 0.001);
+        if (lastMarker == null)
         {
             return;
         }
@@ -697,7 +697,7 @@ public static partial class AutoCadCommon
             return;
         }
 
-        Point2d center = lastLenth.Center.Convert2d(plane);
+        Point2d center = lastMarker.Center.Convert2d(plane);
         Document doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null)
         {
@@ -827,7 +827,7 @@ public static partial class AutoCadCommon
     public static double AskSafetyDistance(double defaultValue)
     {
         Document doc = Application.DocumentManager.MdiActiveDocument;
-        PromptStringOptions string1stOptions = new(Environment.NewLine + Resources.Str_CommandPrompt_Default + Resources.Str_Message_Ask_SafetyDistance)
+        PromptStringOptions promptOptions = new(Environment.NewLine + Resources.Str_CommandPrompt_Default + Resources.Str_Message_Ask_SafetyDistance)
         {
             AllowSpaces = false,
             DefaultValue = defaultValue.ToString(CultureInfo.InvariantCulture),
@@ -837,7 +837,7 @@ public static partial class AutoCadCommon
         {
             // Loops until a valid value or cancel; cancel returns the default, an invalid entry
             // shows a message and asks again.
-            PromptResult promptResult = doc.Editor.GetString(string1stOptions);
+            PromptResult promptResult = doc.Editor.GetString(promptOptions);
             if (promptResult.Status != PromptStatus.OK)
             {
                 break;
@@ -926,11 +926,11 @@ public static partial class AutoCadCommon
         }
 
         double requestedLength = availableLengths[index];
-        List<double> fromLenOfLists = family.GetVariantLengthList();
-        double fromLen = fromLenOfLists[index];
+        List<double> variantLengths = family.GetVariantLengthList();
+        double variantLength = variantLengths[index];
         // Extends only by at most 5% of the variant length; 0.4 against 10.0 qualifies, 0.6 does
         // not.
-        bool extendToVerySmall = requestedLength <= 0.05 * fromLen;
+        bool extendToVerySmall = requestedLength <= 0.05 * variantLength;
 
         using (DocumentLock documentLock = Application.DocumentManager.MdiActiveDocument.LockDocument())
         {

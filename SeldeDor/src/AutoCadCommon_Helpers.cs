@@ -101,14 +101,14 @@ public static partial class AutoCadCommon
             Database database = HostApplicationServices.WorkingDatabase;
             using Transaction transaction = database.TransactionManager.StartTransaction();
             ObjectId markerFoundObj = ObjectId.Null;
-            List<ObjectId> doInThisNext = [];
+            List<ObjectId> laterPieceIds = [];
             foreach (KeyValuePair<ObjectId, ProductShape> keyValuePair in objIds)
             {
                 // Once a matching polyline is found, every later entry in dictionary order is
                 // collected for removal.
                 if (markerFoundObj != ObjectId.Null)
                 {
-                    doInThisNext.Add(keyValuePair.Key);
+                    laterPieceIds.Add(keyValuePair.Key);
                     continue;
                 }
 
@@ -144,7 +144,7 @@ public static partial class AutoCadCommon
                 return false;
             }
 
-            foreach (ObjectId item in doInThisNext)
+            foreach (ObjectId item in laterPieceIds)
             {
                 // Later pieces are removed both from the caller's dictionary and from the drawing
                 // in one transaction.
@@ -188,11 +188,11 @@ public static partial class AutoCadCommon
                 CircularArc3d arc = mat.GetArcSegmentAt(seg);
                 // The probe uses a fixed width of 500 and the first arc to tell which side the mat
                 // turns to.
-                bool is45Degs = GeometryUtils.IsOnTheRight(arc.StartPoint, GetPointAtMat(mat, 1, plane, 500, true), arc.Center);
+                bool centerIsOnTheRight = GeometryUtils.IsOnTheRight(arc.StartPoint, GetPointAtMat(mat, 1, plane, 500, true), arc.Center);
                 double wcsAngle = ucs.CoordinateSystem3d.Xaxis.GetAngleTo(arc.Center.GetVectorTo(indexOfEndMat == 2
                     ? arc.StartPoint
                     : arc.EndPoint), ucs.CoordinateSystem3d.Zaxis);
-                int sign = (is45Degs && indexOfEndMat == 1) || (!is45Degs && indexOfEndMat == 2)
+                int sign = (centerIsOnTheRight && indexOfEndMat == 1) || (!centerIsOnTheRight && indexOfEndMat == 2)
                     ? -1
                     : 1;
                 if (Math.Abs(specificAngle) > 0.0001)

@@ -778,10 +778,10 @@ namespace SeldeDor
                     cursorPoint = pl.GetPoint3dAt(pl.NumberOfVertices - 1);
                 }
             }
-            var upperLowerMateralPointDistance = cornerPointUpper.DistanceTo(cornerPointBottom);
+            var upperLowerCornerPointDistance = cornerPointUpper.DistanceTo(cornerPointBottom);
             if (!drawingToTheForward)
             {
-                if (upperLowerMateralPointDistance < CcValueM) cursorPoint = GeometryUtils.GetPolarPoint(cursorPoint, angleOfTurned90, CcValueM - upperLowerMateralPointDistance);
+                if (upperLowerCornerPointDistance < CcValueM) cursorPoint = GeometryUtils.GetPolarPoint(cursorPoint, angleOfTurned90, CcValueM - upperLowerCornerPointDistance);
             }
 
             for (int i = 0; i < 3; i++)

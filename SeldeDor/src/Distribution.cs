@@ -48,39 +48,39 @@ namespace SeldeDor
             // Without a two-vertex polyline the list holds only mats, which chain end to start.
             var endPoint = matPolylines.FirstOrDefault(c => c.NumberOfVertices == 2)?.StartPoint ?? basePoint;
 
-            foreach (var closedMat in matPolylines)
+            foreach (var polyline in matPolylines)
             {
-                if (closedMat.NumberOfVertices == 4 && closedMat.Closed)
+                if (polyline.NumberOfVertices == 4 && polyline.Closed)
                 {
-                    var startPoint = closedMat.GetPoint3dAt(0);
-                    var secondPoint = closedMat.GetPoint3dAt(1);
-                    var lastPoint = closedMat.GetPoint3dAt(3);
+                    var startPoint = polyline.GetPoint3dAt(0);
+                    var secondPoint = polyline.GetPoint3dAt(1);
+                    var lastPoint = polyline.GetPoint3dAt(3);
                     var angleBase = startPoint.GetVectorTo(secondPoint).AngleOnPlane(plane);
 
                     // Only the start side (vertices 0 and 3) is moved; vertices 1 and 2 are then
                     // rebuilt at the new length along the original direction.
-                    var moveVec = closedMat.StartPoint.GetVectorTo(basePoint);
-                    closedMat.SetPointAt(0, (startPoint + moveVec).Convert2d(plane));
-                    closedMat.SetPointAt(3, (lastPoint + moveVec).Convert2d(plane));
+                    var moveVec = polyline.StartPoint.GetVectorTo(basePoint);
+                    polyline.SetPointAt(0, (startPoint + moveVec).Convert2d(plane));
+                    polyline.SetPointAt(3, (lastPoint + moveVec).Convert2d(plane));
 
-                    startPoint = closedMat.GetPoint3dAt(0);
-                    lastPoint = closedMat.GetPoint3dAt(3);
+                    startPoint = polyline.GetPoint3dAt(0);
+                    lastPoint = polyline.GetPoint3dAt(3);
 
-                    closedMat.SetPointAt(1, GeometryUtils.GetPolarPoint(startPoint, angleBase, newLength).Convert2d(plane));
+                    polyline.SetPointAt(1, GeometryUtils.GetPolarPoint(startPoint, angleBase, newLength).Convert2d(plane));
                     endPoint = GeometryUtils.GetPolarPoint(lastPoint, angleBase, newLength);
-                    closedMat.SetPointAt(2, endPoint.Convert2d(plane));
+                    polyline.SetPointAt(2, endPoint.Convert2d(plane));
                     // A mat that directly follows this one starts at its end.
                     basePoint = endPoint;
                 }
                 else
                 {
-                    var moveVec = closedMat.StartPoint.GetVectorTo(endPoint);
-                    for (var i = 0; i < closedMat.NumberOfVertices; i++)
+                    var moveVec = polyline.StartPoint.GetVectorTo(endPoint);
+                    for (var i = 0; i < polyline.NumberOfVertices; i++)
                     {
-                        closedMat.SetPointAt(i, (closedMat.GetPoint3dAt(i) + moveVec).Convert2d(plane));
+                        polyline.SetPointAt(i, (polyline.GetPoint3dAt(i) + moveVec).Convert2d(plane));
                     }
                     // The next mat starts at the end of this connecting line.
-                    basePoint = closedMat.GetPoint3dAt(closedMat.NumberOfVertices - 1);
+                    basePoint = polyline.GetPoint3dAt(polyline.NumberOfVertices - 1);
                 }
             }
         }

@@ -194,11 +194,11 @@ namespace SeldeDor
         {
             if (Entity is not Polyline cable)
                 return;
-            int offset = 0;
+            int width = 0;
             int n = cable.NumberOfVertices;
 
-            cable.AddVertexAt(n, new Point2d(), 0, offset, offset);
-            cable.AddVertexAt(n, new Point2d(), 0, offset, offset);
+            cable.AddVertexAt(n, new Point2d(), 0, width, width);
+            cable.AddVertexAt(n, new Point2d(), 0, width, width);
         }
 
         protected override SamplerStatus Sampler(JigPrompts prompts)
@@ -206,12 +206,12 @@ namespace SeldeDor
             var opts = new JigPromptPointOptions();
 
             opts.UserInputControls = (UserInputControls.GovernedByUCSDetect | UserInputControls.Accept3dCoordinates | UserInputControls.NoNegativeResponseAccepted | UserInputControls.NullResponseAccepted);
-            if (Entity is not Polyline entitytoJig)
+            if (Entity is not Polyline entityToJig)
                 return SamplerStatus.NoChange;
 
             // The vertex before the cursor vertex is the rubber-band base; clamped to 0 for very
             // short polylines.
-            var basePoint = entitytoJig.NumberOfVertices - 2;
+            var basePoint = entityToJig.NumberOfVertices - 2;
             if (basePoint < 0) basePoint = 0;
 
             // Ortho mode is switched off while the jig runs because the bend geometry is computed
@@ -227,7 +227,7 @@ namespace SeldeDor
                     trans.Commit();
                 }
             }
-            opts.BasePoint = entitytoJig.GetPoint3dAt(basePoint);
+            opts.BasePoint = entityToJig.GetPoint3dAt(basePoint);
             opts.UseBasePoint = true;
 
             var undoKeyword = "Undo Fast";
@@ -251,9 +251,9 @@ namespace SeldeDor
                                 // Removes the last pair; when nothing is left to remove or only
                                 // the starting vertices plus one pair remain, one more vertex is
                                 // dropped and drawing stops.
-                                if (!RemoveLastVertex() || entitytoJig.NumberOfVertices - startNumVertices <= 2)
+                                if (!RemoveLastVertex() || entityToJig.NumberOfVertices - startNumVertices <= 2)
                                 {
-                                    entitytoJig.RemoveVertexAt(entitytoJig.NumberOfVertices - 1);
+                                    entityToJig.RemoveVertexAt(entityToJig.NumberOfVertices - 1);
                                     continueFreeDrawing = false;
                                 }
                             }
@@ -314,8 +314,8 @@ namespace SeldeDor
             {
                 //magic bulge
                 circularArc = new CircularArc3d(arc.Center, arc.Normal, new Vector3d(1, 0, 0), arc.Radius, arc.StartAngle, arc.EndAngle);
-                var testLine = circularArc.GetTangent(arc.StartPoint);
-                var tangentVector = testLine.Direction.MultiplyBy(-1);
+                var tangentLine = circularArc.GetTangent(arc.StartPoint);
+                var tangentVector = tangentLine.Direction.MultiplyBy(-1);
                 var angle = GeometryUtils.ComputeAngle(arc.StartPoint, arc.EndPoint, tangentVector, ccs);
                 // Polyline bulge is tan of a quarter of the included arc angle; here angle is
                 // already half of that. Near 180 degrees the tangent explodes and is capped, so 1
@@ -338,11 +338,11 @@ namespace SeldeDor
             }
             /* BULGE PART END */
 
-            var safetyDistancesList = isCalledFromOutside ? matVariantLengthList : variantLengthList;
+            var variantList = isCalledFromOutside ? matVariantLengthList : variantLengthList;
             // When called for mats, length is counted in mat metres: the drawn cable length is
             // converted by cable per mat metre and added to the mats already placed.
             var totLength = isCalledFromOutside ? totalMatLength + cable.Length / cablePerMatMeter : cable.Length;
-            AutoCadCommon.SetCableLengthMarkers(cable, markers, safetyDistancesList, lengths, plane, cursorPoint, totLength, variantLengthList.Last(), coordsAngleRad);
+            AutoCadCommon.SetCableLengthMarkers(cable, markers, variantList, lengths, plane, cursorPoint, totLength, variantLengthList.Last(), coordsAngleRad);
             AutoCadCommon.StopDrawingToLastLength(cable, markers, plane);
             return true;
         }

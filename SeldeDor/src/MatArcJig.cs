@@ -13,7 +13,7 @@ namespace SeldeDor
 {
     public class MatArcJig : EntityJig
     {
-        private enum EDrawingPhase { AquiringStartPoint = 0, AquiringMiddlePoint = 1, AquiringEndPoint = 2 };
+        private enum EDrawingPhase { AcquiringStartPoint = 0, AcquiringMiddlePoint = 1, AcquiringEndPoint = 2 };
         private readonly Plane plane;
         private readonly Matrix3d ucs;
 
@@ -35,7 +35,7 @@ namespace SeldeDor
         private bool toStraightMatDrawing;
         private bool toCableDrawing;
 
-        public ProductFamily Mat { get; set; }
+        public ProductFamily Family { get; set; }
 
         public MatArcJig(Matrix3d ucs, List<double> lengthList, double minCcValueM, double matWidth, Point3d startPoint, double coordsAngleRad) : base(new Polyline())
         {
@@ -63,11 +63,11 @@ namespace SeldeDor
                 if (startPoint != Point3d.Origin)
                 {
                     polyline.SetPointAt(0, startPoint.Convert2d(plane));
-                    this.drawingPhase = EDrawingPhase.AquiringMiddlePoint;
+                    this.drawingPhase = EDrawingPhase.AcquiringMiddlePoint;
                 }
                 else
                 {
-                    this.drawingPhase = EDrawingPhase.AquiringStartPoint;
+                    this.drawingPhase = EDrawingPhase.AcquiringStartPoint;
                     GeometryUtils.InitHandedness();
                 }
             }
@@ -112,7 +112,7 @@ namespace SeldeDor
             if (Entity is not Polyline polyline)
                 return SamplerStatus.NoChange;
 
-            string stringBeginning = this.drawingPhase == EDrawingPhase.AquiringEndPoint ?
+            string stringBeginning = this.drawingPhase == EDrawingPhase.AcquiringEndPoint ?
                  Resources.Str_Message_MatDrawingArcEnd : Resources.Str_Message_MatDrawingArcNext;
             string keyWordsMessage = Environment.NewLine +
                 Resources.Str_CommandPrompt_Default + stringBeginning + "[Single cable/mat sTraight/Cc/Undo/Handedness]: ";
@@ -130,7 +130,7 @@ namespace SeldeDor
             jigPromptOptions.UseBasePoint = true;
             // Rubber-banding starts from the middle point while the end is placed, and from the
             // start vertex otherwise.
-            jigPromptOptions.BasePoint = this.drawingPhase == EDrawingPhase.AquiringEndPoint ?
+            jigPromptOptions.BasePoint = this.drawingPhase == EDrawingPhase.AcquiringEndPoint ?
                  this.middlePoint : polyline.GetPoint3dAt(0);
 
             PromptPointResult jigResult = prompts.AcquirePoint(jigPromptOptions);
@@ -184,7 +184,7 @@ namespace SeldeDor
 
             // Until the end phase the middle point follows the cursor. Once the middle is accepted
             // it stays frozen while the end is dragged.
-            if (this.drawingPhase != EDrawingPhase.AquiringEndPoint)
+            if (this.drawingPhase != EDrawingPhase.AcquiringEndPoint)
             {
                 this.middlePoint = this.cursorPoint;
             }
@@ -292,7 +292,7 @@ namespace SeldeDor
             var editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             MatArcJig jig = new MatArcJig(editor.CurrentUserCoordinateSystem, lengthList, family.MinCcM, family.MatWidthM, startPoint, coordsAngleRad)
             {
-                Mat = family
+                Family = family
             };
             jig.variantLengthList = family.GetVariantLengthList();
             jig.totalLength = totalLen;
@@ -353,18 +353,18 @@ namespace SeldeDor
                     case PromptStatus.OK:
                         switch (jig.drawingPhase)
                         {
-                            case EDrawingPhase.AquiringStartPoint:
-                                jig.drawingPhase = EDrawingPhase.AquiringMiddlePoint;
+                            case EDrawingPhase.AcquiringStartPoint:
+                                jig.drawingPhase = EDrawingPhase.AcquiringMiddlePoint;
                                 break;
 
-                            case EDrawingPhase.AquiringMiddlePoint:
-                                jig.drawingPhase = EDrawingPhase.AquiringEndPoint;
+                            case EDrawingPhase.AcquiringMiddlePoint:
+                                jig.drawingPhase = EDrawingPhase.AcquiringEndPoint;
                                 break;
 
                             // The third point commits the piece and adds a connector. True means
                             // no allowed length is left. Otherwise handedness flips so the next
                             // piece bends back the other way.
-                            case EDrawingPhase.AquiringEndPoint:
+                            case EDrawingPhase.AcquiringEndPoint:
                                 //this is for the first piece of the mat when the rest of the pieces is to be create next
                                 if (jig.Entity is Polyline polyline && jig.NextPieceOfMat(family, polyline, 
                                   polyline.GetPoint3dAt(2), AutoCadCommon.GetPolylineLength(polyline), true, true, ProductShape.Arc, out Polyline compound))
@@ -449,7 +449,7 @@ namespace SeldeDor
             AutoCadCommon.Erase(lastDrawn.Key);
             // The connector was counted with length MinCcM when it was created, so exactly that
             // amount is taken back.
-            this.SumPolylineLenToTotalLen(Mat.MinCcM);
+            this.SumPolylineLenToTotalLen(Family.MinCcM);
 
             //in this case, preLastDrawn.Value == ProductShape.Arc is true
 
@@ -457,13 +457,13 @@ namespace SeldeDor
 
             this.matIds.Remove(preLastDrawn.Key);
             AutoCadCommon.Erase(preLastDrawn.Key);
-            this.drawingPhase = EDrawingPhase.AquiringMiddlePoint;
+            this.drawingPhase = EDrawingPhase.AcquiringMiddlePoint;
 
             this.SumPolylineLenToTotalLen(AutoCadCommon.GetPolylineLength(previous));
             // The remaining lengths are rebuilt from the product lengths minus what is still laid.
             // For example, products of 10, 15 and 20 with 12 laid leave -2, 3 and 8, and the
             // negative value is then dropped.
-            this.lengthList = Mat.GetVariantLengthList().Select(len => len - this.totalLength).ToList();
+            this.lengthList = Family.GetVariantLengthList().Select(len => len - this.totalLength).ToList();
             this.lengthList.RemoveAll(val => val < 0);
 
             this.SetStartPoint(previous.GetPoint3dAt(0));
@@ -510,20 +510,20 @@ namespace SeldeDor
         private Point3d SetBulges(Polyline polyline)
         {
             Point3d center = Point3d.Origin;
-            if (this.drawingPhase == EDrawingPhase.AquiringEndPoint)
+            if (this.drawingPhase == EDrawingPhase.AcquiringEndPoint)
             {
-                CircularArc3d ray = new CircularArc3d(polyline.GetPoint3dAt(0),
+                CircularArc3d arc = new CircularArc3d(polyline.GetPoint3dAt(0),
                    this.middlePoint, polyline.GetPoint3dAt(1));
-                center = ray.Center;
+                center = arc.Center;
                 polyline.SetBulgeAt(0, 0);
                 polyline.SetBulgeAt(2, 0);
                 try
                 {
-                    var startPoint = ray.StartPoint;
-                    var startTangent = ray.GetTangent(startPoint);
+                    var startPoint = arc.StartPoint;
+                    var startTangent = arc.GetTangent(startPoint);
                     var cableDirection = startTangent.Direction.MultiplyBy(-1.0);
 
-                    double angle = GeometryUtils.ComputeAngle(startPoint, ray.EndPoint, cableDirection, this.ucs);
+                    double angle = GeometryUtils.ComputeAngle(startPoint, arc.EndPoint, cableDirection, this.ucs);
                     // A polyline bulge is the tangent of a quarter of the arc's included angle,
                     // and the tangent-chord angle is half of it, hence the 0.5. For example, a
                     // semicircle has a 90° tangent-chord angle and gets a bulge of tan(45°) = 1.
@@ -544,7 +544,7 @@ namespace SeldeDor
                 }
                 finally
                 {
-                    ray.Dispose();
+                    arc.Dispose();
                 }
             }
             else
@@ -641,7 +641,7 @@ namespace SeldeDor
             polyline.SetPointAt(3, oppStartPoint);
             polyline.SetBulgeAt(0, 0);
             polyline.SetBulgeAt(2, 0);
-            this.drawingPhase = EDrawingPhase.AquiringMiddlePoint;
+            this.drawingPhase = EDrawingPhase.AcquiringMiddlePoint;
         }
 
         private void Dispose()
@@ -689,16 +689,16 @@ namespace SeldeDor
         private int GetCurrentIndex() =>
              this.drawingPhase switch
              {
-                 EDrawingPhase.AquiringMiddlePoint => 1,
-                 EDrawingPhase.AquiringEndPoint => 1,
+                 EDrawingPhase.AcquiringMiddlePoint => 1,
+                 EDrawingPhase.AcquiringEndPoint => 1,
                  _ => 0,
              };
 
         private int GetCurrentOppositeIndex() =>
             this.drawingPhase switch
             {
-                EDrawingPhase.AquiringMiddlePoint => 2,
-                EDrawingPhase.AquiringEndPoint => 2,
+                EDrawingPhase.AcquiringMiddlePoint => 2,
+                EDrawingPhase.AcquiringEndPoint => 2,
                 _ => 3,
             };
 
@@ -726,7 +726,7 @@ namespace SeldeDor
                         return false;
 
                     // The end phase makes SetBulges recompute the arc when the points are moved.
-                    this.drawingPhase = EDrawingPhase.AquiringEndPoint;
+                    this.drawingPhase = EDrawingPhase.AcquiringEndPoint;
                     if (!this.StopDrawingToLastLength(polyline))
                     {
                         ObneraMessage.Show(Resources.Str_Message_ErrorLengthMat);

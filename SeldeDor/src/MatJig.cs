@@ -193,17 +193,17 @@ namespace SeldeDor
             {
                 // The acquired point is brought out of the UCS here. CursorPoint's getter applies
                 // ccs again, so the stored value and the getter are in different systems.
-                Point3d p3d_Cursor_WCS_Position = dres.Value.TransformBy(ccs.Inverse()); // cursor position in world coordinate system
+                Point3d cursorWcsPosition = dres.Value.TransformBy(ccs.Inverse()); // cursor position in world coordinate system
 
                 // If the cursor has not moved, NoChange is returned so the jig does not redraw or
                 // rebuild markers.
-                if (CursorPoint == p3d_Cursor_WCS_Position)
+                if (CursorPoint == cursorWcsPosition)
                 {
                     return SamplerStatus.NoChange;
                 }
                 else
                 {
-                    CursorPoint = p3d_Cursor_WCS_Position;
+                    CursorPoint = cursorWcsPosition;
                 }
                 return SamplerStatus.OK;
             }
@@ -334,13 +334,13 @@ namespace SeldeDor
                                             Vector3d v = points[0].GetVectorTo(points[1]);
                                             // The cable starts at 45 degrees to the last strip.
                                             // The sign follows the current turning side.
-                                            double angleHandednessMultiplier = GeometryUtils.Handedness == GeometryUtils.EHandedness.Left ? -Math.PI / 4 : Math.PI / 4;
-                                            angleRad = v.AngleOnPlane(jig.plane) + angleHandednessMultiplier;
+                                            double handednessAngle = GeometryUtils.Handedness == GeometryUtils.EHandedness.Left ? -Math.PI / 4 : Math.PI / 4;
+                                            angleRad = v.AngleOnPlane(jig.plane) + handednessAngle;
                                         }
                                     }
                                     Polyline polyline = CableJig.RunCableJigFromOutside(
                                         family, jig.variantLengthList, AutoCadCommon.ConvertToCableLengthList(cableLengthList, family),
-                                        jig.Vertex0, angleRad, out ProductShape productShape, out bool drawingIsover, jig.totalDrawnLength);
+                                        jig.Vertex0, angleRad, out ProductShape productShape, out bool drawingIsOver, jig.totalDrawnLength);
 
                                     // A disposed polyline from the cable jig means the user
                                     // cancelled, so the whole layout is discarded.
@@ -369,7 +369,7 @@ namespace SeldeDor
                                         jig.SubtractPolylineLenFromTotalLen(polyline.Length / family.CablePerMatMeterM);
                                     }
 
-                                    if (drawingIsover)
+                                    if (drawingIsOver)
                                     {
                                         jig.EndDrawing(family);
                                         return listOfPolylines;

@@ -57,12 +57,12 @@ namespace SeldeDor
                             break;
                         }
 
-                        // Despite the variable name, this holds the hex handle string of the block
-                        // definition, which InsertBlockToDrawing expects.
-                        string blockName = CreateAcadBlockFromDxf(document, transaction, dxfFileName);
+                        // The hex handle string of the block definition, which InsertBlockToDrawing
+                        // expects.
+                        string blockHandle = CreateAcadBlockFromDxf(document, transaction, dxfFileName);
 
                         // Empty when the import produced no valid block id.
-                        if(blockName == string.Empty)
+                        if(blockHandle == string.Empty)
                         {
                             transaction.Abort();
                             break;
@@ -70,11 +70,11 @@ namespace SeldeDor
 
                         // Inserted along X, so the jig starts from the rotation of that direction
                         // in the UCS plane.
-                        var keynWall = InsertBlockToDrawing(document, transaction, getPointResult.Value, Vector3d.XAxis, blockName);
+                        var accessoryReference = InsertBlockToDrawing(document, transaction, getPointResult.Value, Vector3d.XAxis, blockHandle);
 
                         // One angle phase; the callback turns the reference about the picked point
                         // around the UCS Z axis.
-                        PhaseJig pj = new PhaseJig(document.Editor.CurrentUserCoordinateSystem, keynWall, getPointResult.Value, new List<Phase> {
+                        PhaseJig pj = new PhaseJig(document.Editor.CurrentUserCoordinateSystem, accessoryReference, getPointResult.Value, new List<Phase> {
                                 new Phase($"{Environment.NewLine}{Properties.Resources.Str_CommandPrompt_Default}{Properties.Resources.Str_Message_AccessoryInserting_Direction}: ", PhaseType.Angle),
                             },
                             (e, vals, cen, ucs) =>
@@ -90,7 +90,7 @@ namespace SeldeDor
                         if (pj.RunTillComplete(document.Editor, transaction))
                         {
                             //set acc layer
-                            AutoCADLayer.SetLayer(keynWall, transaction, document.Database, "Obnera plugin accessories");
+                            AutoCADLayer.SetLayer(accessoryReference, transaction, document.Database, "Obnera plugin accessories");
 
                             transaction.Commit();
 
@@ -182,13 +182,13 @@ namespace SeldeDor
 
             // Needs a non-empty hex string; "1F3" parses to 499. Conversion errors are not caught
             // here.
-            long handle_number = Convert.ToInt64(handleString, 16);
-            Handle temph = new Handle(handle_number);
+            long handleValue = Convert.ToInt64(handleString, 16);
+            Handle handle = new Handle(handleValue);
             try
             {
                 // createIfNotFound is false, so an unknown handle throws and is mapped to a null
                 // ObjectId below.
-                return document.Database.GetObjectId(false, temph, 0);
+                return document.Database.GetObjectId(false, handle, 0);
             }
             catch (System.Exception)
             {
@@ -223,11 +223,11 @@ namespace SeldeDor
             // Stays empty when no block of that name exists.
             string handle = String.Empty;
 
-            Database datbase = document.Database;
+            Database database = document.Database;
             try
             {
                 // Validate and find block definition
-                BlockTable blockTable = transaction.GetObject(datbase.BlockTableId, OpenMode.ForRead, false, true) as BlockTable;
+                BlockTable blockTable = transaction.GetObject(database.BlockTableId, OpenMode.ForRead, false, true) as BlockTable;
                 if (blockTable != null)
                 {
                     if (blockTable.Has(blockName))
@@ -273,7 +273,7 @@ namespace SeldeDor
             // Insert block to database
             try
             {
-                Database datbase = document.Database;
+                Database database = document.Database;
                 // Built without a default drawing so DxfIn can fill it; disposed once its contents
                 // are copied.
                 using (Database blkDb = new Database(false, false))
@@ -282,7 +282,7 @@ namespace SeldeDor
                     blkDb.DxfIn(dxfFileName, System.IO.Path.GetTempPath() + "\\InsertDxfBlockObnera.log");
                     // Copies the DXF contents into the document as a block definition named
                     // blockName, leaving blkDb intact.
-                    ObjectId blockId = datbase.Insert(blockName, blkDb, true);
+                    ObjectId blockId = database.Insert(blockName, blkDb, true);
                     if (!blockId.IsNull && blockId.IsValid)
                     {
                         handle = blockId.Handle.ToString();

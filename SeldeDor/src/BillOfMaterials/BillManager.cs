@@ -18,7 +18,7 @@ namespace SeldeDor.BillOfMaterials
     /// </summary>
     public class BillManager
     {
-        #region Construcotrs
+        #region Constructors
         protected BillManager() { }
         #endregion
         #region Fields

@@ -13,7 +13,7 @@ namespace SeldeDor.BillOfMaterials
         /// Each matcher accepts the English and the German label, so drawings made in either
         /// language can be read.
         /// </summary>
-        public bool ValidTitle(string title)
+        public bool ValidIndex(string title)
         {
             return title.Equals("Product index") || title.Equals("Produkt index");
         }
@@ -56,7 +56,7 @@ namespace SeldeDor.BillOfMaterials
                     var productData = AutoCADXrecord.GetData(entityId);
 
                     // A missing or non-numeric index parses to 0, which sorts that line first.
-                    int.TryParse(productData.Single(item => ValidTitle(item.Title)).Value, out var index);
+                    int.TryParse(productData.Single(item => ValidIndex(item.Title)).Value, out var index);
                     var productDescription = productData.Single(item => ValidDescription(item.Title)).Value;
                     var productNumber = productData.Single(item => ValidNumber(item.Title)).Value;
 
