@@ -421,7 +421,6 @@ public static partial class AutoCadCommon
                     }
                     catch (Exception)
                     {
-                        _ = 0;
                     }
                 }
 
@@ -509,12 +508,11 @@ public static partial class AutoCadCommon
             // length.
             if (matTotalLength < fullLengthList.Last())
             {
-                CreateTotalLengthTextLabel(cursorPoint, 0.1, matTotalLength, 0 + coordsAngleRad, tm, intCol);
+                CreateTotalLengthTextLabel(cursorPoint, 0.1, matTotalLength, coordsAngleRad, tm, intCol);
             }
         }
         catch (Exception)
         {
-            _ = 0;
         }
     }
 
@@ -668,7 +666,7 @@ public static partial class AutoCadCommon
 
         if (totalLength < lastLength)
         {
-            CreateTotalLengthTextLabel(cursorPoint, 0.1, totalLength, 0 + coordsAngleRad, tm, intCol);
+            CreateTotalLengthTextLabel(cursorPoint, 0.1, totalLength, coordsAngleRad, tm, intCol);
         }
     }
 
@@ -765,7 +763,6 @@ public static partial class AutoCadCommon
                         }
                         catch (Exception)
                         {
-                            _ = 0;
                         }
                         break;
                 }
@@ -819,8 +816,7 @@ public static partial class AutoCadCommon
         }
 
         List<double> cableLengths = [];
-        // The factors 1000 and 0.001 cancel, so 5.0 with ratio 2.0 gives 10.0.
-        lengthList.ForEach(len => cableLengths.Add(len * family.CablePerMatMeterM * 1000 * 0.001));
+        lengthList.ForEach(len => cableLengths.Add(len * family.CablePerMatMeterM));
         return cableLengths;
     }
 
@@ -1018,7 +1014,7 @@ public static partial class AutoCadCommon
         Document doc = Application.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
         // Collect all entities in from current document that in specified layer.
-        TypedValue[] filterlist = [new(8, layerName)];
+        TypedValue[] filterlist = [new((int)DxfCode.LayerName, layerName)];
         SelectionFilter filter = new(filterlist);
         PromptSelectionResult selRes = ed.SelectAll(filter);
         return selRes.Status == PromptStatus.OK
@@ -1096,7 +1092,6 @@ public static partial class AutoCadCommon
                     }
                     catch (Exception)
                     {
-                        _ = 0;
                     }
                 }
 

@@ -100,7 +100,7 @@ namespace SeldeDor
             plane = new Plane(Point3d.Origin, vectorZ);
             // The angle is measured counterclockwise about Z, so a UCS rotated clockwise gives
             // more than pi.
-            coordsAngleRad = ((Vector3d)Vector3d.XAxis).GetAngleTo(this.ccs.CoordinateSystem3d.Xaxis, Vector3d.ZAxis);
+            coordsAngleRad = Vector3d.XAxis.GetAngleTo(this.ccs.CoordinateSystem3d.Xaxis, Vector3d.ZAxis);
 
             // set the properties of the entity we hold
             var poly = Entity as Polyline;
@@ -276,7 +276,7 @@ namespace SeldeDor
             {
                 // Ortho is switched off after the first segment. The rounded corners computed
                 // below assume free cursor input and fight with ortho snapping.
-                if (Application.DocumentManager.MdiActiveDocument.Database.Orthomode == true)
+                if (Application.DocumentManager.MdiActiveDocument.Database.Orthomode)
                 {
                     // Changing a system database value from inside a jig needs a document lock and
                     // a transaction.

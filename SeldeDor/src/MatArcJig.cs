@@ -246,7 +246,7 @@ namespace SeldeDor
                 CircularArc3d arc = polyline.GetArcSegmentAt(0);
                 bool isNextMatPieceOnTheRight = GeometryUtils.IsOnTheRight(arc.StartPoint, AutoCadCommon.GetPointAtMat(polyline, 1, this.plane, this.matWidth, true), bulgePoint);
                 bool properHandedness = (GeometryUtils.Handedness == GeometryUtils.EHandedness.Right && isNextMatPieceOnTheRight) ||
-                    (GeometryUtils.Handedness != default(GeometryUtils.EHandedness) && !isNextMatPieceOnTheRight);
+                    (GeometryUtils.Handedness == GeometryUtils.EHandedness.Left && !isNextMatPieceOnTheRight);
 
                 double angle = bulgePoint.GetVectorTo(arc.StartPoint).AngleOnPlane(plane) + (properHandedness ? Math.PI : 0.0);
                 polyline.SetPointAt(3,

@@ -249,8 +249,7 @@ namespace SeldeDor
             if (startDrawingResult.Status != PromptStatus.OK) return listOfPolylines;
 
             // Get the active ucs
-            Document activeDoc = Application.DocumentManager.MdiActiveDocument;
-            Autodesk.AutoCAD.EditorInput.Editor editor = activeDoc.Editor;
+            Editor editor = doc.Editor;
             Matrix3d ucsMatrix = editor.CurrentUserCoordinateSystem;
 
             MatJig jig = new MatJig(ucsMatrix, lengthList, family.MinCcM, family.MatWidthM);
@@ -260,8 +259,7 @@ namespace SeldeDor
             while (true)
             {
                 PromptResult res = editor.Drag(jig);
-                PromptStatus status = res.Status;
-                switch (status)
+                switch (res.Status)
                 {
                     case PromptStatus.OK: // continue drawing until whole product is drawn
                         // An OK with no string is a picked point. Other OK results fall through
@@ -705,7 +703,7 @@ namespace SeldeDor
         private void Dispose()
         {
             DocumentCollection documentManager = Application.DocumentManager;
-            documentManager.DocumentCreated -= new DocumentCollectionEventHandler(DocumentToBeDeactivated);
+            documentManager.DocumentCreated -= DocumentToBeDeactivated;
             ClearAllMarkers();
             lastAcceptedLengthMarkOnSnippet?.Dispose();
             lastAcceptedLengthMarkOnSnippet = null;

@@ -46,7 +46,7 @@ namespace SeldeDor
                 // without it.
                 using (Application.DocumentManager.MdiActiveDocument.LockDocument())
                 {
-                    using (Transaction transaction = (Transaction)document.TransactionManager.StartTransaction())
+                    using (Transaction transaction = document.TransactionManager.StartTransaction())
                     {
                         // convert dxf to autocad block
                         string dxfFileName = accessory.GetDxfBlockFileName();

@@ -443,16 +443,6 @@ namespace SeldeDor.Ribbon
             pluginTab.IsActive = true;
 
             // remove existing ribbon panel
-            RibbonPanelSource ribbonPanelSource = new RibbonPanelSource
-            {
-                Title = panelName
-            };
-
-            RibbonPanel createdPanel = new RibbonPanel
-            {
-                Source = ribbonPanelSource
-            };
-
             foreach (RibbonPanel panel in pluginTab.Panels)
             {
                 if (panel.Source.Title == panelName)

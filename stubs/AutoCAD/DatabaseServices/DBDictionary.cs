@@ -142,5 +142,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum DxfCode
     {
         Text = 1,
+        LayerName = 8,
     }
 }

@@ -101,13 +101,13 @@ namespace Autodesk.AutoCAD.EditorInput
                 : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(found));
         }
 
-        /// <summary>The entities of model space that pass the filter (code 8: layer name).</summary>
+        /// <summary>The entities of model space that pass the filter (the layer name).</summary>
         public PromptSelectionResult SelectAll(SelectionFilter filter)
         {
             var found = ModelSpaceEntities().Where(id =>
             {
                 var entity = (Entity)id.Object;
-                return filter.Value.All(tv => tv.TypeCode != 8 ||
+                return filter.Value.All(tv => tv.TypeCode != (int)DxfCode.LayerName ||
                     string.Equals(entity.Layer, Convert.ToString(tv.Value, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase));
             }).ToList();
             return found.Count == 0
