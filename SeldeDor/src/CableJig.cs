@@ -671,8 +671,8 @@ namespace SeldeDor
             // tan(pi/12), about 0.268. Since d < Cc, the acos argument stays within (-1, 1].
             if (drawingToTheForward && closestPointOnLastLine < CcValueM)
             {
-                double angleD = CcValueM / 2;
-                double angleA = Math.Acos((angleD - closestPointOnLastLine / 2) / angleD);
+                double radius = CcValueM / 2;
+                double angleA = Math.Acos((radius - closestPointOnLastLine / 2) / radius);
                 var angleOfTurned90New = angleOfTurned90 + Math.PI + angleA;
                 if (drawingToTheRight)
                 {

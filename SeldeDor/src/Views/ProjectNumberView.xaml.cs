@@ -23,8 +23,7 @@ namespace SeldeDor.Views
             return view.ShowDialog() == true ? view.textBox.Text : null;
         }
         private void ButtonClick(object sender, RoutedEventArgs e)
-        
-            {
+        {
             // Closes the dialog so ShowDialog returns true; throws if not shown modally.
             DialogResult = true;
         }
